@@ -143,7 +143,7 @@ public static class AwDecisionCodec
                 writer.Write(cost.Amount);
                 // The variable ID is written only for variable costs. Every other cost reads back
                 // with ID 0, whatever it held in memory.
-                writer.Write(cost.Kind == AwDecisionCostKind.Variable ? cost.VariableId : 0);
+                writer.Write(cost.Kind == AwDecisionCostKind.GameVariable ? cost.VariableId : 0);
                 writer.Write((byte)cost.AmountBasis);
                 writer.Write(cost.ScaleMultiplier);
             }
@@ -407,7 +407,7 @@ public static class AwDecisionCodec
                 if (cost == null || !Enum.IsDefined(cost.Kind) || cost.Amount <= decimal.Zero || cost.Amount > long.MaxValue
                     || !Enum.IsDefined(cost.AmountBasis) || cost.ScaleMultiplier <= decimal.Zero || cost.ScaleMultiplier > 1000000m
                     || cost.Kind != AwDecisionCostKind.PoliticalWill && decimal.Truncate(cost.Amount) != cost.Amount
-                    || cost.Kind == AwDecisionCostKind.Variable && cost.VariableId <= 0)
+                    || cost.Kind == AwDecisionCostKind.GameVariable && cost.VariableId <= 0)
                     throw new InvalidDataException("Decision cost is invalid.");
                 // Only treasury costs may scale with a country amount basis. Every other kind must
                 // stay fixed.
@@ -425,7 +425,7 @@ public static class AwDecisionCodec
                 // This only rejects a variable that exists with a non-integer type. A cost naming
                 // an absent variable passes here and is caught by ValidateScenarioReferences,
                 // which also sees formation variables.
-                if (cost.Kind == AwDecisionCostKind.Variable
+                if (cost.Kind == AwDecisionCostKind.GameVariable
                     && catalogue.Variables.Any(item => item.Id == cost.VariableId && item.Type != AwFormationVariableType.Integer))
                     throw new InvalidDataException("A decision resource must use an integer scenario variable.");
             }
@@ -439,7 +439,7 @@ public static class AwDecisionCodec
                     if (effect.ReferenceId == 0UL || effect.ReferenceId > int.MaxValue)
                         throw new InvalidDataException("Decision effect variable ID is missing.");
                 }
-                if (effect.Kind == AwFormationEffectKind.NewsAction)
+                if (effect.Kind == AwFormationEffectKind.News)
                 {
                     AwFormationNewsEffect news = effect.News;
                     if (news == null || !IsSupportedAction(news.Kind) || news.RegionIds == null)
@@ -565,7 +565,7 @@ public static class AwDecisionCodec
                     && variables[(int)effect.ReferenceId].Type == AwFormationVariableType.Boolean
                     && effect.Value != 0L && effect.Value != 1L)
                     throw new InvalidDataException("Boolean scenario variables require zero or one.");
-                if (effect.Kind == AwFormationEffectKind.NewsAction)
+                if (effect.Kind == AwFormationEffectKind.News)
                 {
                     AwFormationNewsEffect newsEffect = effect.News;
                     var action = new AwNewsAction
@@ -589,7 +589,7 @@ public static class AwDecisionCodec
             }
             foreach (AwDecisionCost cost in definition.Costs)
             {
-                if (cost.Kind == AwDecisionCostKind.Variable
+                if (cost.Kind == AwDecisionCostKind.GameVariable
                     && (!variables.TryGetValue(cost.VariableId, out AwFormationVariable? variable) || variable.Type != AwFormationVariableType.Integer))
                     throw new InvalidDataException("Decision cost requires an existing integer scenario resource.");
             }

@@ -211,9 +211,9 @@ public static class AwFormationCodec {
         if (effect.Kind == AwFormationEffectKind.SetVariable || effect.Kind == AwFormationEffectKind.AddVariable) { if (effect.ReferenceId > int.MaxValue || !variables.Contains((int)effect.ReferenceId)) throw new InvalidDataException("Unknown formation variable ID."); }
         if (effect.Kind == AwFormationEffectKind.News) {
           if (effect.News == null || !Enum.IsDefined(typeof(AwNewsActionKind), effect.News.Kind)) throw new InvalidDataException("Unknown formation news action.");
-          // A basis other than Absolute is allowed only for AddTreasury. ScaleMultiplier must lie
+          // A basis other than Fixed is allowed only for AddTreasury. ScaleMultiplier must lie
           // in (0, 1000000].
-          if (!Enum.IsDefined(typeof(AwScenarioAmountBasis), effect.News.AmountBasis) || effect.News.ScaleMultiplier <= 0 || effect.News.ScaleMultiplier > 1000000 || effect.News.AmountBasis != AwScenarioAmountBasis.Absolute && effect.News.Kind != AwNewsActionKind.AddTreasury) throw new InvalidDataException("Formation result amount scaling is invalid.");
+          if (!Enum.IsDefined(typeof(AwScenarioAmountBasis), effect.News.AmountBasis) || effect.News.ScaleMultiplier <= 0 || effect.News.ScaleMultiplier > 1000000 || effect.News.AmountBasis != AwScenarioAmountBasis.Fixed && effect.News.Kind != AwNewsActionKind.AddTreasury) throw new InvalidDataException("Formation result amount scaling is invalid.");
           ValidateCountry(effect.News.TargetCountryId, countries, true); ValidateRegions(effect.News.RegionIds, regions);
           // A sector ID of 0 or below skips the existence check.
           if (effect.News.TargetSectorId > 0 && regions != null && !regions.Contains(effect.News.TargetSectorId)) throw new InvalidDataException("Formation effect refers to a missing land region.");
@@ -252,7 +252,7 @@ public static class AwFormationCodec {
     var subjects = new HashSet<ushort>(); foreach (var country in node.CountryIds) { ValidateCountry(country, countries, false); if (!subjects.Add(country)) throw new InvalidDataException("Duplicate requirement country ID."); }
     if (node.SubjectScope == AwFormationSubjectScope.SelectedCountries && node.CountryIds.Count == 0) throw new InvalidDataException("Select countries for the requirement group.");
     // A CompareVariableId of 0 means no comparison variable.
-    if (node.CompareVariableId != 0 && !variables.Contains(node.CompareVariableId)) throw new InvalidDataException("Comparison variable ID is missing.");
+    if (node.CompareVariableId != 0 && variables != null && !variables.Contains(node.CompareVariableId)) throw new InvalidDataException("Comparison variable ID is missing.");
     // A ChoiceIndex must fit a byte (0..255). A percent threshold may not exceed 100.
     if (node.ChoiceIndex < 0 || node.ChoiceIndex > 255 || node.SubjectThreshold < 0 || node.SubjectSetMode == AwFormationSetMode.Percent && node.SubjectThreshold > 100) throw new InvalidDataException("Requirement choice or country threshold is invalid.");
     var requiredRegions = new HashSet<int>(node.RegionIds);
@@ -271,8 +271,8 @@ public static class AwFormationCodec {
     // ForDays must be a whole number in 1..365000. Between requires Value <= UpperValue.
     if (group && node.Children.Count == 0 || !group && node.Children.Count != 0 || (node.Kind == AwFormationRequirementKind.Not || node.Kind == AwFormationRequirementKind.ForDays) && node.Children.Count != 1 || node.Kind == AwFormationRequirementKind.AtLeast && (node.Value < 1 || node.Value > node.Children.Count || decimal.Truncate(node.Value) != node.Value) || node.Kind == AwFormationRequirementKind.ForDays && (node.Value < 1 || node.Value > 365000 || decimal.Truncate(node.Value) != node.Value) || node.Comparison == AwFormationComparison.Between && node.Value > node.UpperValue) throw new InvalidDataException("Formation requirement group or comparison is invalid.");
     if (AwFormationRules.Describe(node.Kind).Regions && node.RegionIds.Count == 0) throw new InvalidDataException("Choose at least one required land region.");
-    if (node.Kind == AwFormationRequirementKind.HasFormed || node.Kind == AwFormationRequirementKind.ActiveFormation || node.Kind == AwFormationRequirementKind.DaysSinceFormation) { if (node.ReferenceId > int.MaxValue || !definitions.Contains((int)node.ReferenceId)) throw new InvalidDataException("Formation prerequisite ID is missing."); }
-    if (node.Kind == AwFormationRequirementKind.Variable || node.Kind == AwFormationRequirementKind.DaysSinceVariable) { if (node.ReferenceId > int.MaxValue || !variables.Contains((int)node.ReferenceId)) throw new InvalidDataException("Formation variable ID is missing."); }
+    if (node.Kind == AwFormationRequirementKind.HasFormed || node.Kind == AwFormationRequirementKind.ActiveFormation || node.Kind == AwFormationRequirementKind.DaysSinceFormation) { if (node.ReferenceId > int.MaxValue || definitions != null && !definitions.Contains((int)node.ReferenceId)) throw new InvalidDataException("Formation prerequisite ID is missing."); }
+    if (node.Kind == AwFormationRequirementKind.Variable || node.Kind == AwFormationRequirementKind.DaysSinceVariable) { if (node.ReferenceId > int.MaxValue || variables != null && !variables.Contains((int)node.ReferenceId)) throw new InvalidDataException("Formation variable ID is missing."); }
     foreach (var child in node.Children) ValidateRequirement(child, ids, depth + 1, ref count, countries, regions, definitions, variables);
   }
 

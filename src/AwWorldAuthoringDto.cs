@@ -192,8 +192,33 @@ internal sealed class AwAudioMusicSettingAuthoringSource
     public string Path { get; set; } = string.Empty;
     public float Volume { get; set; } = 1f;
 }
+internal sealed class AwAudioCategoryAuthoringSource
+{
+    public string Path { get; set; } = string.Empty;
+    public string Category { get; set; } = string.Empty;
+}
+internal sealed class AwAudioCategoryPriorityAuthoringSource
+{
+    public string Category { get; set; } = string.Empty;
+    public int Priority { get; set; }
+}
 internal sealed class AwAudioPriorityAuthoringSource
 {
     public int Priority { get; set; }
     public string Path { get; set; } = string.Empty;
 }
+/// <summary>
+/// SFX playback modes 0 to 7 as the settings file stores them: 2 targets a country, 3 a sector
+/// and 4 a subregion.
+/// </summary>
+internal enum AwSfxPlaybackMode { NotConfigured = 0, Everywhere = 1, Country = 2, Sector = 3, SubRegion = 4 }
+/// <summary>
+/// Music event types 0 to 2 as the settings file stores them.
+/// </summary>
+internal enum AwMusicSceneUsage { Any = 0, Menu = 1, Game = 2 }
+/// <summary>
+/// The sector kinds of the world registry: 0 land region, 1 sea, 2 ocean, 3 lake.
+/// </summary>
+internal enum AwAudioSectorType { Region = 0, Sea = 1, Ocean = 2, Lake = 3 }
+internal enum AwMilitaryForceType { Land = 0 }
+internal enum AwMilitarySectorType { Region = 0 }

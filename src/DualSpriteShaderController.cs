@@ -526,7 +526,7 @@ public class DualSpriteShaderController
         // Ids start at 1, and land sectors with color key 0 are not counted toward the
         // whole-landmass share.
         var landColorCount = Enumerable.Range(1, Math.Min(data.sectorIdToColorKey.Length, data.sectorIdToType.Length) - 1)
-            .Count(id => data.sectorIdToType[id] == (byte)MapSettings.RegionType.Land && data.sectorIdToColorKey[id] != 0);
+            .Count(id => data.sectorIdToType[id] == (byte)MapSettings.RegionType.Region && data.sectorIdToColorKey[id] != 0);
         // Sorting on all four keys makes the output independent of input order. OrderBy is stable,
         // so full ties keep their input order.
         foreach (var source in sources.OrderBy(value => value.LayoutFamily).ThenBy(value => value.SourceKind).ThenBy(value => value.SourceId).ThenBy(value => value.CountryId))
@@ -543,7 +543,7 @@ public class DualSpriteShaderController
             foreach (var regionId in regionIds)
             {
                 // One bad id aborts the whole build instead of being skipped.
-                if (regionId >= data.sectorIdToColorKey.Length || regionId >= data.sectorIdToType.Length || data.sectorIdToType[regionId] != (byte)MapSettings.RegionType.Land)
+                if (regionId >= data.sectorIdToColorKey.Length || regionId >= data.sectorIdToType.Length || data.sectorIdToType[regionId] != (byte)MapSettings.RegionType.Region)
                     throw new InvalidDataException("Country text membership contains an invalid land sector ID.");
                 colors.Add(unchecked((uint)data.sectorIdToColorKey[regionId]));
                 // Moments are cached by region id and shared across sources. A region whose spans
@@ -953,7 +953,7 @@ public class DualSpriteShaderController
                     }
 
                     var type = (MapSettings.RegionType)data.sectorIdToType[id];
-                    if (type == MapSettings.RegionType.Land)
+                    if (type == MapSettings.RegionType.Region)
                         shores.Add(id);
                     else if (type == MapSettings.RegionType.Lake)
                     {

@@ -125,7 +125,9 @@ internal static class Program
                 data,
                 graph,
                 control,
-                sources);
+                sources,
+                null,
+                default);
             Directory.CreateDirectory(args[2]);
             using (var stream = File.Create(Path.Combine(args[2], "scene_countryTextRegionCache.bin")))
             using (var writer = new BinaryWriter(stream))

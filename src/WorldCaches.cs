@@ -923,20 +923,20 @@ public static class WorldCaches
             }
         }
 
-        int medianRegionPerimeter=ComputeRuntimeModDerivedMedian(perimeters, idToType, (byte)MapSettings.RegionType.LandMass);
-        int medianSeaPerimeter=ComputeRuntimeModDerivedMedian(perimeters, idToType, (byte)MapSettings.RegionType.SeaZone);
+        int medianRegionPerimeter=ComputeRuntimeModDerivedMedian(perimeters, idToType, (byte)MapSettings.RegionType.Region);
+        int medianSeaPerimeter=ComputeRuntimeModDerivedMedian(perimeters, idToType, (byte)MapSettings.RegionType.Sea);
         int medianOceanPerimeter=ComputeRuntimeModDerivedMedian(perimeters, idToType, (byte)MapSettings.RegionType.Ocean);
         int[] travelMinutes=new int[maxId + 1];
         // Sectors of other types keep 0 travel minutes.
         for (int id=1; id<=maxId; id++)
         {
             byte type=idToType[id];
-            if (type == (byte)MapSettings.RegionType.LandMass || type == (byte)MapSettings.RegionType.SeaZone || type == (byte)MapSettings.RegionType.Ocean)
+            if (type == (byte)MapSettings.RegionType.Region || type == (byte)MapSettings.RegionType.Sea || type == (byte)MapSettings.RegionType.Ocean)
             {
                 // Land uses the land median. Sea and ocean divide their median by 1.3, round, and
                 // keep at least 1: a sea median of 130 gives 100.
-                int reference=type == (byte)MapSettings.RegionType.LandMass ? medianRegionPerimeter
-                    : Mathf.Max(1, Mathf.RoundToInt((type == (byte)MapSettings.RegionType.SeaZone ? medianSeaPerimeter : medianOceanPerimeter) / 1.3f));
+                int reference=type == (byte)MapSettings.RegionType.Region ? medianRegionPerimeter
+                    : Mathf.Max(1, Mathf.RoundToInt((type == (byte)MapSettings.RegionType.Sea ? medianSeaPerimeter : medianOceanPerimeter) / 1.3f));
                 travelMinutes[id]=ServerBase.CalculateSectorTravelMinutesForPerimeter(
                     36,
                     map.Width,

@@ -35,6 +35,19 @@ public sealed class AwTerritoryRequest
     public bool InitiatedByOwner;
 }
 
+/// <summary>Only the two named kinds are valid; stored as a byte.</summary>
+public enum AwCountryAlertIncidentKind : byte { CapitalCaptured = 1, NavalLanding = 2 }
+
+/// <summary>An alert raised against a country, such as its capital being captured.</summary>
+public sealed class AwCountryAlertIncident
+{
+    public ushort CountryId;
+    public ushort EnemyCountryId;
+    public int SectorId;
+    public AwCountryAlertIncidentKind Kind;
+    public long Minute;
+}
+
 /// <summary>A money offer from one country to another.</summary>
 public sealed class AwMoneyOffer
 {

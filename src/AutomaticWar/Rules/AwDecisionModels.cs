@@ -6,7 +6,7 @@ namespace AutomaticWar.Rules;
 /// Members have fixed numbers, so reordering them does not change the stored values.
 /// </summary>
 public enum AwDecisionCostKind { Treasury = 0, Stability = 1, Corruption = 2, PoliticalWill = 3,
-    GameVariable = 4, Warscore = 5, Influence = 6 }
+    GameVariable = 4, Warscore = 5, Influence = 6, Factories = 7 }
 
 [Serializable]
 public sealed class AwDecisionCost

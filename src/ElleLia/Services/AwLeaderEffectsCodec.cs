@@ -12,7 +12,7 @@ public static class AwLeaderEffectsCodec
     public const string PlayerEntry = "player_leader_effects.bin";
     public const int MaximumSnapshotBytes = 20971520;
     public const int MaximumEntryBytes = 65536;
-    private const int ModifierCount = 11;
+    public const int ModifierCount = 11;
     private const uint NumericMagic = 0x4E4C_5741; // AWLN
     private const uint TextMagic = 0x544C_5741;    // AWLT
     private const uint SnapshotMagic = 0x534C_5741; // AWLS
