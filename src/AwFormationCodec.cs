@@ -244,6 +244,10 @@ public static class AwFormationCodec {
     visiting.Remove(id); visited.Add(id);
   }
 
+  /// <summary>
+  /// A null countries, regions, definitions or variables set skips that existence check, as
+  /// decisions do before their scenario references are resolved.
+  /// </summary>
   internal static void ValidateRequirement(AwFormationRequirement node, HashSet<int> ids, int depth, ref int count, ISet<ushort> countries, ISet<int> regions, ISet<int> definitions, ISet<int> variables) {
     if (node == null || depth > 16 || ++count > MaximumNodes || node.Id <= 0 || !ids.Add(node.Id) || !Enum.IsDefined(typeof(AwFormationRequirementKind), node.Kind) || !Enum.IsDefined(typeof(AwFormationComparison), node.Comparison) || !Enum.IsDefined(typeof(AwFormationSetMode), node.SetMode) || !Enum.IsDefined(typeof(AwFormationControlScope), node.ControlScope) || !Enum.IsDefined(typeof(AwFormationSubjectScope), node.SubjectScope) || !Enum.IsDefined(typeof(AwFormationSetMode), node.SubjectSetMode) || node.Children == null || node.CountryIds == null || node.CountryIds.Count > ushort.MaxValue) throw new InvalidDataException("Formation requirement is invalid.");
     ValidateCountry(node.CountryId, countries, true); ValidateCountry(node.OtherCountryId, countries, true);
