@@ -1,3 +1,22 @@
+/// <summary>
+/// The root of the content authoring JSON. A null catalogue is not authored and writes no entry.
+/// </summary>
+internal sealed class AwWorldAuthoringSource
+{
+    public AwDecisionCatalogueAuthoringSource? Decisions { get; set; }
+    public AwFormationCatalogue? Formations { get; set; }
+    public AwLeaderCatalogueAuthoringSource? Leaders { get; set; }
+    public AwCountryAssetCreditsAuthoringSource? AssetCredits { get; set; }
+    public List<AwLocalizationLanguageAuthoringSource>? Localization { get; set; }
+    public List<AwDifficultyProfileAuthoringSource>? DifficultyProfiles { get; set; }
+    public AwUiAppearanceAuthoringSource? Ui { get; set; }
+    public AwIdeologyCatalogueAuthoringSource? Ideologies { get; set; }
+    public AwStateTraitCatalogueAuthoringSource? StateTraits { get; set; }
+    public AwLeaderEffectsCatalogueAuthoringSource? LeaderEffects { get; set; }
+    public AwAudioCatalogueAuthoringSource? Audio { get; set; }
+    public AwNewsCatalogueAuthoringSource? News { get; set; }
+    public AwPoliticalWorldAuthoringSource? PoliticalWorld { get; set; }
+}
 internal sealed class AwDecisionMediaAuthoringSource
 {
     public int Id { get; set; }
