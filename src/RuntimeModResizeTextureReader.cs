@@ -28,7 +28,6 @@ public sealed class RuntimeModResizeTextureReader : IDisposable
 
     private static readonly Dictionary<string, Registration> Registered = new Dictionary<string, Registration>(StringComparer.Ordinal);
     private readonly Registration texture;
-    private readonly Dictionary<RuntimeModResizeTextureHeader, int> offsets = new Dictionary<RuntimeModResizeTextureHeader, int>();
 
     public List<RuntimeModResizeTextureHeader> Headers { get; } = new List<RuntimeModResizeTextureHeader>();
 
@@ -47,22 +46,10 @@ public sealed class RuntimeModResizeTextureReader : IDisposable
             if (!Registered.TryGetValue(path, out texture)) throw new FileNotFoundException("The texture is not registered.", path);
         }
         if (texture.BytesPerPixel != bytesPerPixel) throw new InvalidDataException("The texture's pixel size does not match its format.");
-        int top = 0;
         for (int y = 0; y < texture.Heights.Length; y++)
-        {
-            int left = 0;
             for (int x = 0; x < texture.Widths.Length; x++)
-            {
-                var header = new RuntimeModResizeTextureHeader { ChunkX = x, ChunkY = y, Width = texture.Widths[x], Height = texture.Heights[y] };
-                Headers.Add(header);
-                offsets.Add(header, top * RasterWidth + left);
-                left += texture.Widths[x];
-            }
-            top += texture.Heights[y];
-        }
+                Headers.Add(new RuntimeModResizeTextureHeader { ChunkX = x, ChunkY = y, Width = texture.Widths[x], Height = texture.Heights[y] });
     }
-
-    private int RasterWidth => texture.Widths.Sum();
 
     /// <summary>
     /// The chunk's pixels row by row, Width × Height × bytes per pixel.
@@ -70,9 +57,10 @@ public sealed class RuntimeModResizeTextureReader : IDisposable
     public byte[] ReadRaw(RuntimeModResizeTextureHeader header, CancellationToken token)
     {
         int size = texture.BytesPerPixel;
-        int stride = RasterWidth * size;
+        int stride = texture.Widths.Sum() * size;
         byte[] chunk = new byte[header.Width * header.Height * size];
-        int start = offsets[header] * size;
+        // The chunk starts below the rows of the chunks above it and right of the columns before it.
+        int start = texture.Heights.Take(header.ChunkY).Sum() * stride + texture.Widths.Take(header.ChunkX).Sum() * size;
         for (int y = 0; y < header.Height; y++)
         {
             token.ThrowIfCancellationRequested();
