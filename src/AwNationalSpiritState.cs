@@ -286,7 +286,7 @@ public sealed class AwNationalSpiritState {
     public bool IncludesIcons { get; set; } = true;
     public bool IsSession { get; set; }
     public AwNationalSpiritState Clone(bool includeIcons = true) {
-        var result = new AwNationalSpiritState { IncludesIcons = includeIcons, IsSession = IsSession };
+        var result = new AwNationalSpiritState { IncludesIcons = includeIcons && IncludesIcons, IsSession = IsSession };
         foreach (var item in Definitions) result.Definitions.Add(item.Key, item.Value.Clone());
         // Pixel arrays are shared with the source, not copied.
         if (includeIcons) foreach (var item in Icons) result.Icons.Add(item.Key, item.Value);

@@ -36,7 +36,7 @@ public sealed class AwStateTraitState
 
 	public AwStateTraitState Clone(bool includeIcons = true)
 	{
-		AwStateTraitState clone = new AwStateTraitState { IncludesIcons = includeIcons, IsSession = IsSession };
+		AwStateTraitState clone = new AwStateTraitState { IncludesIcons = includeIcons && IncludesIcons, IsSession = IsSession };
 		foreach (KeyValuePair<ulong, AwStateTraitDefinition> definition in Definitions)
 		{
 			clone.Definitions.Add(definition.Key, definition.Value.Clone());

@@ -103,7 +103,7 @@ public static class KitNewsReferences
             if (action.Kind == AwNewsActionKind.SetRelationship && countryIds != null && (action.SecondaryValue <= 0 || action.SecondaryValue > ushort.MaxValue || !countryIds.Contains((ushort)action.SecondaryValue))) throw new InvalidDataException($"News {newsId} action refers to a missing relationship country ID.");
             if (regionIds != null) foreach (var regionId in action.RegionIds) if (!regionIds.Contains(regionId)) throw new InvalidDataException($"News {newsId} action refers to a missing Region ID {regionId}.");
             // A SecondaryValue of 0 means no media source country.
-            if ((action.Kind is AwNewsActionKind.ChangeLeader or AwNewsActionKind.ChangeFlag) && action.SecondaryValue != 0 && countryIds != null && !countryIds.Contains((ushort)action.SecondaryValue)) throw new InvalidDataException($"News {newsId} action refers to a missing media source country ID.");
+            if ((action.Kind is AwNewsActionKind.ChangeLeader or AwNewsActionKind.ChangeFlag) && action.SecondaryValue != 0 && countryIds != null && (action.SecondaryValue < 0 || action.SecondaryValue > ushort.MaxValue || !countryIds.Contains((ushort)action.SecondaryValue))) throw new InvalidDataException($"News {newsId} action refers to a missing media source country ID.");
             // These kinds hold a Region ID in TargetSectorId, while StartBattle holds a sector ID
             // there.
             if ((action.Kind is AwNewsActionKind.ChangeCapital or AwNewsActionKind.ColonizeRegion or AwNewsActionKind.TransferRegion) && regionIds != null && !regionIds.Contains(action.TargetSectorId)) throw new InvalidDataException($"News {newsId} action refers to a missing Region ID {action.TargetSectorId}.");

@@ -146,7 +146,10 @@ public static class RegionColorUtil
     }
 
     /// <summary>
-    /// Uses the inset generation bounds, widened by Color32PaletteTolerance on every side.
+    /// Uses the inset generation bounds, widened by Color32PaletteTolerance on every side. One 8-bit
+    /// step moves the hue and saturation of a dim or grey colour further, so hue is widened by
+    /// Color32PaletteTolerance / (6 × chroma) where that is more, and saturation by
+    /// Color32PaletteTolerance / value.
     /// </summary>
     public static bool IsColorInGenerationPalette(MapSettings.RegionType regionType, Color32 color)
     {
@@ -163,10 +166,12 @@ public static class RegionColorUtil
         }
 
         Color.RGBToHSV(color, out float hue, out float saturation, out float value);
-        return hue >= hueMin - Color32PaletteTolerance &&
-               hue < hueMax + Color32PaletteTolerance &&
-               saturation >= satMin - Color32PaletteTolerance &&
-               saturation < satMax + Color32PaletteTolerance &&
+        float hueTolerance = Mathf.Max(Color32PaletteTolerance, Color32PaletteTolerance / (6f * saturation * value));
+        float saturationTolerance = Color32PaletteTolerance / value;
+        return hue >= hueMin - hueTolerance &&
+               hue < hueMax + hueTolerance &&
+               saturation >= satMin - saturationTolerance &&
+               saturation < satMax + saturationTolerance &&
                value >= valMin - Color32PaletteTolerance &&
                value < valMax + Color32PaletteTolerance;
     }

@@ -218,15 +218,16 @@ internal static class ReferenceAudioValidation
     private static bool Volume(float value) => float.IsFinite(value) && value >= 0f && value <= 2f;
 
     /// <summary>
-    /// Accepts '/'-separated relative paths ending in .ogg with no colon and no empty, "." or ".."
-    /// segment. For example, "music/a.ogg" passes and "music//a.ogg" fails.
+    /// Accepts relative paths ending in .ogg with no colon and no empty, "." or ".." segment, where
+    /// '/' and '\' both separate segments. For example, "music/a.ogg" passes and "music//a.ogg" and
+    /// "music\..\a.ogg" fail.
     /// </summary>
     private static string AudioPath(string value)
     {
         if (string.IsNullOrWhiteSpace(value) || value.Length > 240 || value.StartsWith('/') ||
             value.EndsWith('/') || value.IndexOf(':') >= 0 ||
             !string.Equals(Path.GetExtension(value), ".ogg", StringComparison.OrdinalIgnoreCase) ||
-            value.Split('/').Any(part =>
+            value.Split('/', '\\').Any(part =>
                 string.IsNullOrWhiteSpace(part) || part == "." || part == ".."))
             throw new InvalidDataException("Audio path is not a safe relative .ogg path.");
         return value;

@@ -21,7 +21,7 @@ public static class ServerBase
         if (action == null) return false;
         if ((action.Kind is AwNewsActionKind.AddMoneyToAlliance or AwNewsActionKind.WithdrawMoneyFromAlliance) && action.Value <= 0) return false;
         // SecondaryValue travels in value1 and must fit a ushort.
-        if ((action.Kind is AwNewsActionKind.ColonizeRegion or AwNewsActionKind.StartBattle) && (action.SecondaryValue < 0 || action.SecondaryValue > ushort.MaxValue)) return false;
+        if ((action.Kind is AwNewsActionKind.ColonizeRegion or AwNewsActionKind.StartBattle or AwNewsActionKind.ChangeNavalBaseSector) && (action.SecondaryValue < 0 || action.SecondaryValue > ushort.MaxValue)) return false;
         kind = action.Kind switch
         {
             AwNewsActionKind.DeclareWar => AwGameplayCommandKind.DeclareWar,

@@ -190,7 +190,7 @@ public static class AwNewsVideoValidation
         // 30 s.
         seconds = durationTicks * timecodeScale / 1_000_000_000.0;
         if (!vp8 || !videoTrack || width == 0 || height == 0 ||
-            width > 2048 || height > 2048 || seconds <= 0 || seconds > MaximumWebmSeconds)
+            width > 2048 || height > 2048 || !(seconds > 0) || seconds > MaximumWebmSeconds)
             return Fail(out error,
                 "Use a WebM/VP8 animation up to 2048x2048 and 30 seconds.");
         return true;

@@ -16,8 +16,9 @@ public static class AwIdeologyDefaults
     /// </summary>
     public static void Install(byte[] snapshot)
     {
-        defaults = AwIdeologyCodec.ReadSnapshot(snapshot);
-        AwIdeologyCodec.Validate(defaults, null, true);
+        var state = AwIdeologyCodec.ReadSnapshot(snapshot);
+        AwIdeologyCodec.Validate(state, null, true);
+        defaults = state;
     }
 
     public static AwIdeologyState Create() => defaults?.Clone() ?? CreateDefinitions();

@@ -540,7 +540,7 @@ public sealed class AwIdeologyState
     /// </summary>
     public AwIdeologyState Clone(bool includeIcons = true)
     {
-        var clone = new AwIdeologyState { IncludesIcons = includeIcons };
+        var clone = new AwIdeologyState { IncludesIcons = includeIcons && IncludesIcons };
         foreach (var definition in Definitions) clone.Definitions.Add(definition.Key, definition.Value.Clone());
         if (includeIcons) foreach (var icon in Icons) clone.Icons.Add(icon.Key, icon.Value);
         foreach (var assignment in Assignments) clone.Assignments.Add(assignment.Key, assignment.Value);

@@ -28,7 +28,7 @@ public class ContentTests
             .Concat(Chunk("IHDR", header)).Concat(Chunk("IDAT", pixels.ToArray())).Concat(Chunk("IEND", [])).ToArray();
     }
 
-    private static object Authoring(int bannerMediaId) => new
+    private static object Authoring(int bannerMediaId, string musicPath) => new
     {
         Ui = new { CurrencySymbol = "Cr", Icons = new object[] { new { Id = 1, File = "icon.png", LegacyName = "money" }, new { Id = 32, File = "cursor.png", LegacyName = "cursor", CursorHotspot = new[] { 1, 2 } } } },
         DifficultyProfiles = new[] { new { Id = "3f2504e0-4f89-11d3-9a0c-0305e82c3301", EnglishName = "Normal", EnglishDescription = "Even odds.", ColorHex = "#9BAAB7", Behavior = new[] { 0, 10, -10, 0, 0, 0, 0, 0, 0, 0, 50, -50 } } },
@@ -51,21 +51,21 @@ public class ContentTests
         },
         Audio = new
         {
-            Music = new[] { new { Path = "music/theme.ogg", File = "theme.ogg" } },
-            MusicSettings = new[] { new { Path = "music/theme.ogg", SceneUsage = 1, Volume = 0.8 } },
-            MusicCategories = new[] { new { Path = "music/theme.ogg", Category = "calm" } },
+            Music = new[] { new { Path = musicPath, File = "theme.ogg" } },
+            MusicSettings = new[] { new { Path = musicPath, SceneUsage = 1, Volume = 0.8 } },
+            MusicCategories = new[] { new { Path = musicPath, Category = "calm" } },
             MusicCategoryPriorities = new[] { new { Category = "calm", Priority = 1 } }
         }
     };
 
-    private static Cli Authored(int bannerMediaId = 1, byte[] icon = null)
+    private static Cli Authored(int bannerMediaId = 1, byte[] icon = null, string musicPath = "music/theme.ogg")
     {
         var cli = new Cli();
         cli.Write("icon.png", icon ?? Png(16, 16));
         cli.Write("cursor.png", Png(32, 32));
         cli.Write("banner.png", Png(64, 32));
         cli.Write("theme.ogg", "OggS"u8.ToArray().Concat(new byte[60]).ToArray());
-        cli.WriteJson("authoring.json", Authoring(bannerMediaId));
+        cli.WriteJson("authoring.json", Authoring(bannerMediaId, musicPath));
         cli.WriteJson("context.json", new { schema = 1, countries = new[] { 1, 2 }, sectors = new[] { new[] { 10, 0 }, new[] { 11, 0 }, new[] { 500, 1 } } });
         return cli;
     }
@@ -107,5 +107,18 @@ public class ContentTests
         var (exit, result) = cli.Run("references", "content.zip", "context.json");
         Assert.Equal(1, exit);
         Assert.Equal("ui_icon_0001.bin: UI image PNG is malformed.", result.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void ReferencesRefusesAnAudioPathThatLeavesItsFolderThroughBackslashes()
+    {
+        foreach (string path in new[] { "music\\..\\..\\theme.ogg", "\\\\host\\share\\theme.ogg" })
+        {
+            using var cli = Authored(musicPath: path);
+            Assert.Equal(0, cli.Run("content", "authoring.json", "content.zip").Exit);
+            var (exit, result) = cli.Run("references", "content.zip", "context.json");
+            Assert.Equal(1, exit);
+            Assert.Equal("audio entries: Audio path is not a safe relative .ogg path.", result.GetProperty("error").GetString());
+        }
     }
 }

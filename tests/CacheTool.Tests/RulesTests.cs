@@ -54,4 +54,30 @@ public class RulesTests
         Assert.True(variable.Reference);
         Assert.Equal(AwFormationDependency.Politics, AwFormationRules.Describe(AwFormationRequirementKind.HasNewsEvent).Dependencies);
     }
+
+    [Fact]
+    public void CloningAStateThatHasNoIconsDoesNotClaimIcons()
+    {
+        Assert.False(AwStateTraitDefaults.Create().Clone(false).Clone().IncludesIcons);
+        Assert.False(AwIdeologyDefaults.Create().Clone(false).Clone().IncludesIcons);
+        Assert.False(AwNationalSpiritDefaults.Create().Clone(false).Clone().IncludesIcons);
+    }
+
+    [Fact]
+    public void AnIdeologySnapshotThatFailsValidationIsNotInstalled()
+    {
+        var state = AwIdeologyDefaults.CreateDefinitions();
+        state.Definitions[1].EnglishName = "Renamed";
+        // The snapshot decodes, but Install needs an icon for every definition.
+        Assert.Throws<InvalidDataException>(() => AwIdeologyDefaults.Install(AwIdeologyCodec.WriteSnapshot(state)));
+        Assert.Equal("Conservatism", AwIdeologyDefaults.Create().Definitions[1].EnglishName);
+    }
+
+    [Fact]
+    public void GeneratedLakeColoursLieInTheirGenerationPalette()
+    {
+        var random = new Random(1);
+        for (int i = 0; i < 2000; i++)
+            Assert.True(RegionColorUtil.IsColorInGenerationPalette(MapSettings.RegionType.Lake, RegionColorUtil.GenerateColor(MapSettings.RegionType.Lake, random)));
+    }
 }
