@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using UnityEngine;
 
@@ -48,7 +47,7 @@ public class DualSpriteShaderController
     /// n(n+1)(2n+1)/6 computed in double. Any non-positive input yields 0, so a range starting at
     /// column 0 subtracts nothing.
     /// </summary>
-    private static double SumSquaresInclusive(long value) { if (value <= 0) return value == 0 ? 0.0 : 0.0; return value * (value + 1.0) * (2.0 * value + 1.0) / 6.0; }
+    private static double SumSquaresInclusive(long value) { if (value <= 0) return 0.0; return value * (value + 1.0) * (2.0 * value + 1.0) / 6.0; }
     // Closed form for a sum of (start+i)^2 over i in [0, length).
     private static double SumSquaresRange(int start, int length) { if (length <= 0) return 0.0; long last = (long)start + length - 1; long before = start - 1L; return SumSquaresInclusive(last) - SumSquaresInclusive(before); }
     /// <summary>
@@ -71,66 +70,56 @@ public class DualSpriteShaderController
     /// </summary>
     private static int CompareCountryComponents(CountryTextComponent a, CountryTextComponent b)
     {
-        using var __summaryQuietScope = BeginCountryTextDebug("CompareCountryComponents");
-        {
-            int sizeCompare = b.pixelCount.CompareTo(a.pixelCount);
-            if (sizeCompare != 0)
-                return sizeCompare;
+        int sizeCompare = b.pixelCount.CompareTo(a.pixelCount);
+        if (sizeCompare != 0)
+            return sizeCompare;
 
-            int xCompare = a.bounds.center.x.CompareTo(b.bounds.center.x);
-            if (xCompare != 0)
-                return xCompare;
+        int xCompare = a.bounds.center.x.CompareTo(b.bounds.center.x);
+        if (xCompare != 0)
+            return xCompare;
 
-            return a.bounds.center.y.CompareTo(b.bounds.center.y);
-
-        }
+        return a.bounds.center.y.CompareTo(b.bounds.center.y);
 
     }
     private static CountryTextComponentData ToComponentData(in CountryTextComponent component)
     {
-        CountryTextComponentData __result;
-        using var __summaryQuietScope = BeginCountryTextDebug("ToComponentData");
+        return new CountryTextComponentData
         {
-            __result = new CountryTextComponentData
-            {
-                pixelCount = component.pixelCount,
-                angle = component.angle,
-                concaveFactor = component.concaveFactor,
-                rotatedWidth = component.rotatedWidth,
-                rotatedHeight = component.rotatedHeight,
-                textWidth = component.textWidth,
-                textHeight = component.textHeight,
-                centerTextWidth = component.centerTextWidth,
-                centerTextHeight = component.centerTextHeight,
-                deepTextWidth = component.deepTextWidth,
-                deepTextHeight = component.deepTextHeight,
-                relaxedTextWidth = component.relaxedTextWidth,
-                relaxedTextHeight = component.relaxedTextHeight,
-                boundsCenterX = component.bounds.center.x,
-                boundsCenterY = component.bounds.center.y,
-                boundsWidth = component.bounds.width,
-                boundsHeight = component.bounds.height,
-                boundsMinX = component.bounds.minX,
-                boundsMinY = component.bounds.minY,
-                boundsMaxX = component.bounds.maxX,
-                boundsMaxY = component.bounds.maxY,
-                anchorX = component.anchor.x,
-                anchorY = component.anchor.y,
-                centerAnchorX = component.centerAnchor.x,
-                centerAnchorY = component.centerAnchor.y,
-                deepAnchorX = component.deepAnchor.x,
-                deepAnchorY = component.deepAnchor.y,
-                relaxedAnchorX = component.relaxedAnchor.x,
-                relaxedAnchorY = component.relaxedAnchor.y,
-                relaxedInsideRatio = component.relaxedInsideRatio,
-                hasCenterRect = component.hasCenterRect,
-                hasDeepRect = component.hasDeepRect,
-                hasRelaxedRect = component.hasRelaxedRect,
-                placementRectMode = component.placementRectMode
-            };
-        }
-
-        return __result;
+            pixelCount = component.pixelCount,
+            angle = component.angle,
+            concaveFactor = component.concaveFactor,
+            rotatedWidth = component.rotatedWidth,
+            rotatedHeight = component.rotatedHeight,
+            textWidth = component.textWidth,
+            textHeight = component.textHeight,
+            centerTextWidth = component.centerTextWidth,
+            centerTextHeight = component.centerTextHeight,
+            deepTextWidth = component.deepTextWidth,
+            deepTextHeight = component.deepTextHeight,
+            relaxedTextWidth = component.relaxedTextWidth,
+            relaxedTextHeight = component.relaxedTextHeight,
+            boundsCenterX = component.bounds.center.x,
+            boundsCenterY = component.bounds.center.y,
+            boundsWidth = component.bounds.width,
+            boundsHeight = component.bounds.height,
+            boundsMinX = component.bounds.minX,
+            boundsMinY = component.bounds.minY,
+            boundsMaxX = component.bounds.maxX,
+            boundsMaxY = component.bounds.maxY,
+            anchorX = component.anchor.x,
+            anchorY = component.anchor.y,
+            centerAnchorX = component.centerAnchor.x,
+            centerAnchorY = component.centerAnchor.y,
+            deepAnchorX = component.deepAnchor.x,
+            deepAnchorY = component.deepAnchor.y,
+            relaxedAnchorX = component.relaxedAnchor.x,
+            relaxedAnchorY = component.relaxedAnchor.y,
+            relaxedInsideRatio = component.relaxedInsideRatio,
+            hasCenterRect = component.hasCenterRect,
+            hasDeepRect = component.hasDeepRect,
+            hasRelaxedRect = component.hasRelaxedRect,
+            placementRectMode = component.placementRectMode
+        };
     }
     /// <summary>
     /// FNV-1a step with the 64-bit prime. Floats are hashed by their bit pattern, so 0 and -0 hash
@@ -150,31 +139,28 @@ public class DualSpriteShaderController
     {
         return UpdateCountryTextSettingsHash(hash, unchecked((uint)BitConverter.SingleToInt32Bits(value)));
     }
-    private static ulong HashStep(ulong hash, int value) { using var __summaryQuietScope = BeginCountryTextDebug("HashStep"); { return (hash ^ unchecked((uint)value)) * 1099511628211UL; } }
+    private static ulong HashStep(ulong hash, int value) { return (hash ^ unchecked((uint)value)) * 1099511628211UL; }
     /// <summary>
     /// This folds the float's hash code rather than its raw bits, so it is not interchangeable with
     /// the settings-hash overload.
     /// </summary>
-    private static ulong HashStep(ulong hash, float value) { using var __summaryQuietScope = BeginCountryTextDebug("HashStep"); { return HashStep(hash, value.GetHashCode()); } }
+    private static ulong HashStep(ulong hash, float value) { return HashStep(hash, value.GetHashCode()); }
     /// <summary>
     /// Low 32 bits first, then high.
     /// </summary>
-    private static ulong HashStep(ulong hash, ulong value) { using var __summaryQuietScope = BeginCountryTextDebug("HashStep"); { hash = HashStep(hash, unchecked((int)value)); hash = HashStep(hash, unchecked((int)(value >> 32))); return hash; } }
+    private static ulong HashStep(ulong hash, ulong value) { hash = HashStep(hash, unchecked((int)value)); hash = HashStep(hash, unchecked((int)(value >> 32))); return hash; }
     /// <summary>
     /// Field order is part of the hash; reordering changes every stored component hash.
     /// </summary>
     private static ulong ComputeCountryTextComponentHash(in CountryTextComponent component)
     {
-        using var __summaryQuietScope = BeginCountryTextDebug("ComputeCountryTextComponentHash");
-        {
-            var h = 1469598103934665603UL;
-            h = HashStep(h, component.pixelCount); h = HashStep(h, component.bounds.center.x); h = HashStep(h, component.bounds.center.y);
-            h = HashStep(h, component.bounds.width); h = HashStep(h, component.bounds.height); h = HashStep(h, component.bounds.minX);
-            h = HashStep(h, component.bounds.minY); h = HashStep(h, component.bounds.maxX); h = HashStep(h, component.bounds.maxY);
-            h = HashStep(h, component.anchor.x); h = HashStep(h, component.anchor.y); h = HashStep(h, component.angle);
-            h = HashStep(h, component.concaveFactor); h = HashStep(h, component.rotatedWidth); h = HashStep(h, component.rotatedHeight);
-            h = HashStep(h, component.textWidth); h = HashStep(h, component.textHeight); return h;
-        }
+        var h = 1469598103934665603UL;
+        h = HashStep(h, component.pixelCount); h = HashStep(h, component.bounds.center.x); h = HashStep(h, component.bounds.center.y);
+        h = HashStep(h, component.bounds.width); h = HashStep(h, component.bounds.height); h = HashStep(h, component.bounds.minX);
+        h = HashStep(h, component.bounds.minY); h = HashStep(h, component.bounds.maxX); h = HashStep(h, component.bounds.maxY);
+        h = HashStep(h, component.anchor.x); h = HashStep(h, component.anchor.y); h = HashStep(h, component.angle);
+        h = HashStep(h, component.concaveFactor); h = HashStep(h, component.rotatedWidth); h = HashStep(h, component.rotatedHeight);
+        h = HashStep(h, component.textWidth); h = HashStep(h, component.textHeight); return h;
     }
     /// <summary>
     /// The covariance comes from raw moments. The anisotropy (λ1 - λ2) / (λ1 + λ2) lies in [0, 1],
@@ -230,22 +216,19 @@ public class DualSpriteShaderController
     /// </summary>
     private static ulong ComputeColorKeyHash(HashSet<uint> colorKeys)
     {
-        using var __summaryQuietScope = BeginCountryTextDebug("ComputeColorKeyHash");
+        if (colorKeys == null || colorKeys.Count == 0)
+            return 0UL;
+
+        var xorHash = 0UL;
+        var sumHash = 0UL;
+        foreach (var key in colorKeys)
         {
-            if (colorKeys == null || colorKeys.Count == 0)
-                return 0UL;
-
-            var xorHash = 0UL;
-            var sumHash = 0UL;
-            foreach (var key in colorKeys)
-            {
-                var identity = MixCountryTextColorIdentity(key);
-                xorHash ^= identity;
-                sumHash += identity;
-            }
-
-            return FinalizeCountryTextColorIdentity(xorHash, sumHash, colorKeys.Count);
+            var identity = MixCountryTextColorIdentity(key);
+            xorHash ^= identity;
+            sumHash += identity;
         }
+
+        return FinalizeCountryTextColorIdentity(xorHash, sumHash, colorKeys.Count);
     }
     /// <summary>
     /// SplitMix64-style mixer, so keys that differ in one bit spread over all 64 bits before they
@@ -1100,7 +1083,7 @@ public class DualSpriteShaderController
                     var amount = (long)givenToFirst;
                     var sum = SumLinearRange(localX, givenToFirst);
                     var shift = (double)width;
-                    aggregate.sumX += (long)width * amount;
+                    aggregate.sumX += width * amount;
                     // Each shifted x becomes x + w, so the sum of squares grows by 2w times the
                     // sum of x plus w squared times the count. The xy sum grows by w times the row
                     // times the count, using the row taken from the span start.
@@ -1150,8 +1133,6 @@ public class DualSpriteShaderController
         aggregate.valid = aggregate.pixelCount > 0 && aggregate.maxX >= aggregate.minX && aggregate.maxY >= aggregate.minY;
         return aggregate;
     }
-    private static QuietScope BeginCountryTextDebug(string name) => default;
-    private readonly struct QuietScope : IDisposable { public void Dispose() { } }
     /// <summary>
     /// Holds reusable mask buffers between calls, so one instance must be used by one thread at a
     /// time.
@@ -1219,107 +1200,104 @@ public class DualSpriteShaderController
             out int boxHeight,
             int borderSafetyMarginOverride = int.MinValue)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("TryBuildComponentMask");
+            mask = null;
+            allPixels = null;
+            boxWidth = maxX - minX + 1;
+            boxHeight = maxY - minY + 1;
+            if (componentPixels == null || componentPixels.Count == 0)
+                return false;
+
+            if (boxWidth <= 0 || boxHeight <= 0)
+                return false;
+
+            var maskLength = boxWidth * boxHeight;
+            if (maskLength <= 0)
+                return false;
+
+            // This is set true when a fresh BitArray is allocated; a fresh array is already
+            // all false, so the clearing below is skipped.
+            var reusedArrays = false;
+            if (countryTextReusableComponentMask == null || countryTextReusableComponentMask.Length != maskLength)
             {
-                mask = null;
-                allPixels = null;
-                boxWidth = maxX - minX + 1;
-                boxHeight = maxY - minY + 1;
-                if (componentPixels == null || componentPixels.Count == 0)
-                    return false;
-
-                if (boxWidth <= 0 || boxHeight <= 0)
-                    return false;
-
-                var maskLength = boxWidth * boxHeight;
-                if (maskLength <= 0)
-                    return false;
-
-                // This is set true when a fresh BitArray is allocated; a fresh array is already
-                // all false, so the clearing below is skipped.
-                var reusedArrays = false;
-                if (countryTextReusableComponentMask == null || countryTextReusableComponentMask.Length != maskLength)
-                {
-                    countryTextReusableComponentMask = new BitArray(maskLength);
-                    reusedArrays = true;
-                }
-
-                if (countryTextReusableComponentMaskPixels == null)
-                {
-                    countryTextReusableComponentMaskPixels = new List<int>(Mathf.Max(CountryTextWorldOwnerMinRegionCount, componentPixels.Count));
-                    if (!reusedArrays)
-                        countryTextReusableComponentMask.SetAll(false);
-                }
-                else
-                {
-                    if (!reusedArrays)
-                    {
-                        // Clearing only the listed pixels costs the previous pixel count instead
-                        // of the box area. It is correct only because every set bit is listed,
-                        // which erosion and lake expansion both maintain.
-                        for (var i = 0; i < countryTextReusableComponentMaskPixels.Count; i++)
-                        {
-                            var previousPixel = countryTextReusableComponentMaskPixels[i];
-                            if ((uint)previousPixel < (uint)countryTextReusableComponentMask.Length)
-                                countryTextReusableComponentMask[previousPixel] = false;
-                        }
-                    }
-
-                    countryTextReusableComponentMaskPixels.Clear();
-                }
-
-                if (countryTextReusableComponentMaskPixels.Capacity < componentPixels.Count)
-                    countryTextReusableComponentMaskPixels.Capacity = componentPixels.Count;
-
-                mask = countryTextReusableComponentMask;
-                allPixels = countryTextReusableComponentMaskPixels;
-                var localPixelsTimed = BeginCountryTextTiming();
-                for (var i = 0; i < componentPixels.Count; i++)
-                {
-                    var globalIndex = componentPixels[i];
-                    var x = globalIndex % mapWidth;
-                    var resolvedX = ResolveCountryTextComponentX(x, minX, mapWidth);
-                    var y = globalIndex / mapWidth;
-                    var localX = resolvedX - minX;
-                    var localY = y - minY;
-                    var localIndex = localY * boxWidth + localX;
-                    if ((uint)localIndex < (uint)maskLength && !mask[localIndex])
-                    {
-                        mask[localIndex] = true;
-                        allPixels.Add(localIndex);
-                    }
-                }
-
-                EndCountryTextTiming("BuildComponentMaskLocalPixels", localPixelsTimed);
-                if (lakeKeys != null && lakeKeys.Count > 0)
-                {
-                    var t = BeginCountryTextTiming();
-                    ExpandLakes?.Invoke(
-                        mask,
-                        allPixels,
-                        minX,
-                        minY,
-                        boxWidth,
-                        boxHeight,
-                        mapWidth,
-                        lakeKeys);
-                    EndCountryTextTiming("ExpandMaskWithLakes", t);
-                }
-
-                // int.MinValue means no override, and the margin setting is then scaled by map
-                // resolution. Example: margin 8 on a 4096-wide map gives 4 erosion passes.
-                var borderSafetyMargin = borderSafetyMarginOverride == int.MinValue
-                    ? Mathf.Max(0, Mathf.RoundToInt(CountryTextBorderSafetyMarginSetting * ResolveCountryTextLayoutResolutionScale()))
-                    : Mathf.Max(0, borderSafetyMarginOverride);
-                if (borderSafetyMargin > 0 && allPixels.Count > 0)
-                {
-                    var borderErodeTimedStarted = BeginCountryTextTiming();
-                    ApplyCountryTextBorderSafetyMargin(mask, allPixels, boxWidth, boxHeight, borderSafetyMargin);
-                    EndCountryTextTiming("ApplyCountryTextBorderSafetyMargin", borderErodeTimedStarted);
-                }
-
-                return true;
+                countryTextReusableComponentMask = new BitArray(maskLength);
+                reusedArrays = true;
             }
+
+            if (countryTextReusableComponentMaskPixels == null)
+            {
+                countryTextReusableComponentMaskPixels = new List<int>(Mathf.Max(CountryTextWorldOwnerMinRegionCount, componentPixels.Count));
+                if (!reusedArrays)
+                    countryTextReusableComponentMask.SetAll(false);
+            }
+            else
+            {
+                if (!reusedArrays)
+                {
+                    // Clearing only the listed pixels costs the previous pixel count instead
+                    // of the box area. It is correct only because every set bit is listed,
+                    // which erosion and lake expansion both maintain.
+                    for (var i = 0; i < countryTextReusableComponentMaskPixels.Count; i++)
+                    {
+                        var previousPixel = countryTextReusableComponentMaskPixels[i];
+                        if ((uint)previousPixel < (uint)countryTextReusableComponentMask.Length)
+                            countryTextReusableComponentMask[previousPixel] = false;
+                    }
+                }
+
+                countryTextReusableComponentMaskPixels.Clear();
+            }
+
+            if (countryTextReusableComponentMaskPixels.Capacity < componentPixels.Count)
+                countryTextReusableComponentMaskPixels.Capacity = componentPixels.Count;
+
+            mask = countryTextReusableComponentMask;
+            allPixels = countryTextReusableComponentMaskPixels;
+            var localPixelsTimed = BeginCountryTextTiming();
+            for (var i = 0; i < componentPixels.Count; i++)
+            {
+                var globalIndex = componentPixels[i];
+                var x = globalIndex % mapWidth;
+                var resolvedX = ResolveCountryTextComponentX(x, minX, mapWidth);
+                var y = globalIndex / mapWidth;
+                var localX = resolvedX - minX;
+                var localY = y - minY;
+                var localIndex = localY * boxWidth + localX;
+                if ((uint)localIndex < (uint)maskLength && !mask[localIndex])
+                {
+                    mask[localIndex] = true;
+                    allPixels.Add(localIndex);
+                }
+            }
+
+            EndCountryTextTiming("BuildComponentMaskLocalPixels", localPixelsTimed);
+            if (lakeKeys != null && lakeKeys.Count > 0)
+            {
+                var t = BeginCountryTextTiming();
+                ExpandLakes?.Invoke(
+                    mask,
+                    allPixels,
+                    minX,
+                    minY,
+                    boxWidth,
+                    boxHeight,
+                    mapWidth,
+                    lakeKeys);
+                EndCountryTextTiming("ExpandMaskWithLakes", t);
+            }
+
+            // int.MinValue means no override, and the margin setting is then scaled by map
+            // resolution. Example: margin 8 on a 4096-wide map gives 4 erosion passes.
+            var borderSafetyMargin = borderSafetyMarginOverride == int.MinValue
+                ? Mathf.Max(0, Mathf.RoundToInt(CountryTextBorderSafetyMarginSetting * ResolveCountryTextLayoutResolutionScale()))
+                : Mathf.Max(0, borderSafetyMarginOverride);
+            if (borderSafetyMargin > 0 && allPixels.Count > 0)
+            {
+                var borderErodeTimedStarted = BeginCountryTextTiming();
+                ApplyCountryTextBorderSafetyMargin(mask, allPixels, boxWidth, boxHeight, borderSafetyMargin);
+                EndCountryTextTiming("ApplyCountryTextBorderSafetyMargin", borderErodeTimedStarted);
+            }
+
+            return true;
         }
         /// <summary>
         /// This is an erosion with 4-neighbour steps: each pass removes every filled pixel that
@@ -1429,51 +1407,30 @@ public class DualSpriteShaderController
             int coarseStepOverride = -1,
             int anchorSearchRadiusOverride = -1)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("TryComputeComponentAnchorWithMask");
+            anchor = default;
+            if (mask == null || allPixels == null || allPixels.Count == 0)
+                return false;
+            if (boxWidth <= 0 || boxHeight <= 0)
+                return false;
+
+            var maskLength = boxWidth * boxHeight;
+            if (maskLength <= 0 || mask.Length < maskLength)
+                return false;
+
+            var coarseMinPixels = coarseMinPixelsOverride > 0 ? coarseMinPixelsOverride : CountryTextAnchorCoarseMinPixelsSetting;
+            var coarseStep = coarseStepOverride > 0 ? coarseStepOverride : CountryTextAnchorCoarseStepSetting;
+            var anchorSearchRadius = anchorSearchRadiusOverride > 0 ? anchorSearchRadiusOverride : CountryTextAnchorSearchRadiusSetting;
+            // The coarse pass is gated by box area, not by filled pixel count, so a sparse but
+            // wide box still takes it.
+            if (maskLength >= coarseMinPixels
+                && TryComputeComponentAnchorCoarse(mask, allPixels, boxWidth, boxHeight, minX, minY, centerX, centerY, coarseStep, out var localX, out var localY))
             {
-                anchor = default;
-                if (mask == null || allPixels == null || allPixels.Count == 0)
-                    return false;
-                if (boxWidth <= 0 || boxHeight <= 0)
-                    return false;
-
-                var maskLength = boxWidth * boxHeight;
-                if (maskLength <= 0 || mask.Length < maskLength)
-                    return false;
-
-                var coarseMinPixels = coarseMinPixelsOverride > 0 ? coarseMinPixelsOverride : CountryTextAnchorCoarseMinPixelsSetting;
-                var coarseStep = coarseStepOverride > 0 ? coarseStepOverride : CountryTextAnchorCoarseStepSetting;
-                var anchorSearchRadius = anchorSearchRadiusOverride > 0 ? anchorSearchRadiusOverride : CountryTextAnchorSearchRadiusSetting;
-                // The coarse pass is gated by box area, not by filled pixel count, so a sparse but
-                // wide box still takes it.
-                if (maskLength >= coarseMinPixels
-                    && TryComputeComponentAnchorCoarse(mask, allPixels, boxWidth, boxHeight, minX, minY, centerX, centerY, coarseStep, out var localX, out var localY))
-                {
-                    var windowMargin = anchorSearchRadius * coarseStep;
-                    var windowMinX = Math.Max(0, localX - windowMargin);
-                    var windowMinY = Math.Max(0, localY - windowMargin);
-                    var windowMaxX = Math.Min(boxWidth - 1, localX + windowMargin);
-                    var windowMaxY = Math.Min(boxHeight - 1, localY + windowMargin);
-                    if (TryComputeComponentAnchorWithMaskWindow(
-                        mask,
-                        allPixels,
-                        boxWidth,
-                        boxHeight,
-                        minX,
-                        minY,
-                        centerX,
-                        centerY,
-                        windowMinX,
-                        windowMinY,
-                        windowMaxX,
-                        windowMaxY,
-                        out anchor))
-                    {
-                        return true;
-                    }
-                }
-
-                return TryComputeComponentAnchorWithMaskWindow(
+                var windowMargin = anchorSearchRadius * coarseStep;
+                var windowMinX = Math.Max(0, localX - windowMargin);
+                var windowMinY = Math.Max(0, localY - windowMargin);
+                var windowMaxX = Math.Min(boxWidth - 1, localX + windowMargin);
+                var windowMaxY = Math.Min(boxHeight - 1, localY + windowMargin);
+                if (TryComputeComponentAnchorWithMaskWindow(
                     mask,
                     allPixels,
                     boxWidth,
@@ -1482,12 +1439,30 @@ public class DualSpriteShaderController
                     minY,
                     centerX,
                     centerY,
-                    0,
-                    0,
-                    boxWidth - 1,
-                    boxHeight - 1,
-                    out anchor);
+                    windowMinX,
+                    windowMinY,
+                    windowMaxX,
+                    windowMaxY,
+                    out anchor))
+                {
+                    return true;
+                }
             }
+
+            return TryComputeComponentAnchorWithMaskWindow(
+                mask,
+                allPixels,
+                boxWidth,
+                boxHeight,
+                minX,
+                minY,
+                centerX,
+                centerY,
+                0,
+                0,
+                boxWidth - 1,
+                boxHeight - 1,
+                out anchor);
         }
         /// <summary>
         /// A coarse cell is filled if any fine pixel falls in it, and the same depth search then
@@ -1508,116 +1483,113 @@ public class DualSpriteShaderController
             out int localX,
             out int localY)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("TryComputeComponentAnchorCoarse");
+            localX = 0;
+            localY = 0;
+            if (step <= 1)
+                return false;
+
+            if (mask == null || allPixels == null || allPixels.Count == 0)
+                return false;
+
+            // Ceiling division keeps the last partial row and column. Example: box width 10
+            // and step 4 give 3 coarse columns.
+            var coarseWidth = (boxWidth + step - 1) / step;
+            var coarseHeight = (boxHeight + step - 1) / step;
+            var coarseArea = coarseWidth * coarseHeight;
+            if (coarseArea <= 0)
+                return false;
+
+            var reusedCoarseArrays = false;
+            if (countryTextReusableCoarseMask == null || countryTextReusableCoarseMask.Length != coarseArea)
             {
-                localX = 0;
-                localY = 0;
-                if (step <= 1)
-                    return false;
-
-                if (mask == null || allPixels == null || allPixels.Count == 0)
-                    return false;
-
-                // Ceiling division keeps the last partial row and column. Example: box width 10
-                // and step 4 give 3 coarse columns.
-                var coarseWidth = (boxWidth + step - 1) / step;
-                var coarseHeight = (boxHeight + step - 1) / step;
-                var coarseArea = coarseWidth * coarseHeight;
-                if (coarseArea <= 0)
-                    return false;
-
-                var reusedCoarseArrays = false;
-                if (countryTextReusableCoarseMask == null || countryTextReusableCoarseMask.Length != coarseArea)
-                {
-                    countryTextReusableCoarseMask = new BitArray(coarseArea);
-                    reusedCoarseArrays = true;
-                }
-
-                var coarsePixelCapacity = Mathf.Min(allPixels.Count, coarseArea);
-                if (countryTextReusableCoarseMaskPixels == null)
-                {
-                    countryTextReusableCoarseMaskPixels = new List<int>(Mathf.Max(256, coarsePixelCapacity));
-                    if (!reusedCoarseArrays)
-                        countryTextReusableCoarseMask.SetAll(false);
-                }
-                else
-                {
-                    if (!reusedCoarseArrays)
-                    {
-                        for (var i = 0; i < countryTextReusableCoarseMaskPixels.Count; i++)
-                        {
-                            var previousPixel = countryTextReusableCoarseMaskPixels[i];
-                            if ((uint)previousPixel < (uint)countryTextReusableCoarseMask.Length)
-                                countryTextReusableCoarseMask[previousPixel] = false;
-                        }
-                    }
-
-                    countryTextReusableCoarseMaskPixels.Clear();
-                }
-
-                if (countryTextReusableCoarseMaskPixels.Capacity < coarsePixelCapacity)
-                    countryTextReusableCoarseMaskPixels.Capacity = coarsePixelCapacity;
-
-                var coarseMask = countryTextReusableCoarseMask;
-                var coarsePixels = countryTextReusableCoarseMaskPixels;
-                for (var i = 0; i < allPixels.Count; i++)
-                {
-                    var local = allPixels[i];
-                    var originalLocalX = local % boxWidth;
-                    var originalLocalY = local / boxWidth;
-                    var coarseX = originalLocalX / step;
-                    var coarseY = originalLocalY / step;
-                    var coarseLocal = coarseY * coarseWidth + coarseX;
-                    if (!coarseMask[coarseLocal])
-                    {
-                        coarseMask[coarseLocal] = true;
-                        coarsePixels.Add(coarseLocal);
-                    }
-                }
-
-                if (coarsePixels.Count == 0)
-                    return false;
-
-                // The centre is converted to local coarse units, and zero offsets are passed so
-                // the window search works purely in coarse-local coordinates.
-                var centerCoarseX = (centerX - minX) / step;
-                var centerCoarseY = (centerY - minY) / step;
-                if (!TryComputeComponentAnchorWithMaskWindow(
-                    coarseMask,
-                    coarsePixels,
-                    coarseWidth,
-                    coarseHeight,
-                    0,
-                    0,
-                    centerCoarseX,
-                    centerCoarseY,
-                    0,
-                    0,
-                    coarseWidth - 1,
-                    coarseHeight - 1,
-                    out var coarseAnchor))
-                {
-                    return false;
-                }
-
-                var approxX = Mathf.RoundToInt(coarseAnchor.x);
-                var approxY = Mathf.RoundToInt(coarseAnchor.y);
-
-                // Adding step / 2 maps to the centre of the coarse cell; the clamps handle a
-                // partial last cell.
-                localX = approxX * step + step / 2;
-                localY = approxY * step + step / 2;
-                if (localX < 0)
-                    localX = 0;
-                if (localY < 0)
-                    localY = 0;
-                if (localX >= boxWidth)
-                    localX = boxWidth - 1;
-                if (localY >= boxHeight)
-                    localY = boxHeight - 1;
-
-                return true;
+                countryTextReusableCoarseMask = new BitArray(coarseArea);
+                reusedCoarseArrays = true;
             }
+
+            var coarsePixelCapacity = Mathf.Min(allPixels.Count, coarseArea);
+            if (countryTextReusableCoarseMaskPixels == null)
+            {
+                countryTextReusableCoarseMaskPixels = new List<int>(Mathf.Max(256, coarsePixelCapacity));
+                if (!reusedCoarseArrays)
+                    countryTextReusableCoarseMask.SetAll(false);
+            }
+            else
+            {
+                if (!reusedCoarseArrays)
+                {
+                    for (var i = 0; i < countryTextReusableCoarseMaskPixels.Count; i++)
+                    {
+                        var previousPixel = countryTextReusableCoarseMaskPixels[i];
+                        if ((uint)previousPixel < (uint)countryTextReusableCoarseMask.Length)
+                            countryTextReusableCoarseMask[previousPixel] = false;
+                    }
+                }
+
+                countryTextReusableCoarseMaskPixels.Clear();
+            }
+
+            if (countryTextReusableCoarseMaskPixels.Capacity < coarsePixelCapacity)
+                countryTextReusableCoarseMaskPixels.Capacity = coarsePixelCapacity;
+
+            var coarseMask = countryTextReusableCoarseMask;
+            var coarsePixels = countryTextReusableCoarseMaskPixels;
+            for (var i = 0; i < allPixels.Count; i++)
+            {
+                var local = allPixels[i];
+                var originalLocalX = local % boxWidth;
+                var originalLocalY = local / boxWidth;
+                var coarseX = originalLocalX / step;
+                var coarseY = originalLocalY / step;
+                var coarseLocal = coarseY * coarseWidth + coarseX;
+                if (!coarseMask[coarseLocal])
+                {
+                    coarseMask[coarseLocal] = true;
+                    coarsePixels.Add(coarseLocal);
+                }
+            }
+
+            if (coarsePixels.Count == 0)
+                return false;
+
+            // The centre is converted to local coarse units, and zero offsets are passed so
+            // the window search works purely in coarse-local coordinates.
+            var centerCoarseX = (centerX - minX) / step;
+            var centerCoarseY = (centerY - minY) / step;
+            if (!TryComputeComponentAnchorWithMaskWindow(
+                coarseMask,
+                coarsePixels,
+                coarseWidth,
+                coarseHeight,
+                0,
+                0,
+                centerCoarseX,
+                centerCoarseY,
+                0,
+                0,
+                coarseWidth - 1,
+                coarseHeight - 1,
+                out var coarseAnchor))
+            {
+                return false;
+            }
+
+            var approxX = Mathf.RoundToInt(coarseAnchor.x);
+            var approxY = Mathf.RoundToInt(coarseAnchor.y);
+
+            // Adding step / 2 maps to the centre of the coarse cell; the clamps handle a
+            // partial last cell.
+            localX = approxX * step + step / 2;
+            localY = approxY * step + step / 2;
+            if (localX < 0)
+                localX = 0;
+            if (localY < 0)
+                localY = 0;
+            if (localX >= boxWidth)
+                localX = boxWidth - 1;
+            if (localY >= boxHeight)
+                localY = boxHeight - 1;
+
+            return true;
         }
         /// <summary>
         /// This is a multi-source breadth-first distance transform with 4-neighbour steps, run
@@ -1641,7 +1613,6 @@ public class DualSpriteShaderController
             int winMaxY,
             out Vector2 anchor)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("TryComputeComponentAnchorWithMaskWindow");
             anchor = default;
             if (mask == null || allPixels == null || allPixels.Count == 0)
                 return false;
@@ -1852,7 +1823,6 @@ public class DualSpriteShaderController
             int placementGridMaxOverride = -1,
             float placementInsideRatioOverride = float.NaN)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("TryComputePlacementRectWithMask");
             rectWidth = 0f;
             rectHeight = 0f;
             if (mask == null)
@@ -1942,7 +1912,6 @@ public class DualSpriteShaderController
         }
         public float ResolveCountryTextMinRectAxisThreshold()
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("ResolveCountryTextMinRectAxisThreshold");
             return Mathf.Max(0f, CountryTextMinRectAxisSetting * ResolveCountryTextLayoutResolutionScale());
         }
         /// <summary>
@@ -1966,7 +1935,6 @@ public class DualSpriteShaderController
         }
         public bool IsCountryTextMinRectAxisSatisfied(float rectWidth, float rectHeight, float minAxis = -1f)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("IsCountryTextMinRectAxisSatisfied");
             var resolvedMinAxis = minAxis >= 0f ? minAxis : ResolveCountryTextMinRectAxisThreshold();
             var minRectAxis = Mathf.Max(0f, resolvedMinAxis);
             return rectWidth >= minRectAxis && rectHeight >= minRectAxis;
@@ -1986,7 +1954,6 @@ public class DualSpriteShaderController
             int maxY,
             int boxWidth)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("FindPlacementExtent");
             if (mask == null)
                 return 0f;
 
@@ -2041,7 +2008,6 @@ public class DualSpriteShaderController
         /// </summary>
         public static bool IsPlacementPointInside(float x, float y, BitArray mask, int minX, int minY, int maxX, int maxY, int boxWidth)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("IsPlacementPointInside");
             if (mask == null)
                 return false;
             if (x < minX || x > maxX || y < minY || y > maxY)
@@ -2083,7 +2049,6 @@ public class DualSpriteShaderController
                                              BitArray mask, int minX, int minY, int maxX, int maxY, int boxWidth,
                                              int placementGridBaseOverride = -1, int placementGridMaxOverride = -1, float placementInsideRatioOverride = float.NaN)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("IsPlacementRectInsideMask");
             if (halfWidth <= 0f || halfHeight <= 0f || mask == null)
                 return false;
 
@@ -2135,7 +2100,6 @@ public class DualSpriteShaderController
             out float bias,
             int minX = 0)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("ComputeConcaveDirection");
             bias = 0f;
             if (componentPixels == null || componentPixels.Count == 0 || width <= 0)
                 return 1f;
@@ -2179,7 +2143,6 @@ public class DualSpriteShaderController
         /// </summary>
         public static float ComputeConcaveFactor(float width, float height, float bias)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("ComputeConcaveFactor");
             var minExtent = Mathf.Max(1f, Mathf.Min(width, height));
             var maxExtent = Mathf.Max(1f, Mathf.Max(width, height));
             var elongation = Mathf.Clamp01((maxExtent / minExtent - 1f) / 3f);
@@ -2702,7 +2665,6 @@ public class DualSpriteShaderController
             out bool hasRelaxedRect,
             float minRectAxis = -1f)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("TryApplyRelaxedCountryTextPlacement");
             relaxedAnchor = anchor;
             relaxedWidth = textWidth;
             relaxedHeight = textHeight;
@@ -2843,7 +2805,6 @@ public class DualSpriteShaderController
             out float rectHeight,
             float minRectAxis = -1f)
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("TryComputeRelaxedPlacementRectWithMask");
             rectWidth = 0f;
             rectHeight = 0f;
             if (mask == null || rotatedWidth <= 0f || rotatedHeight <= 0f || maxScale <= 0f)
@@ -2907,7 +2868,6 @@ public class DualSpriteShaderController
         /// </summary>
         public ulong ComputeLayoutSettingsHash()
         {
-            using var __summaryQuietScope = BeginCountryTextDebug("ComputeCountryTextLayoutSettingsHash");
             var hash = 14695981039346656037UL;
             hash = UpdateCountryTextSettingsHash(hash, CountryTextLayoutAlgorithmVersion);
             hash = UpdateCountryTextSettingsHash(hash, ResolveCountryTextLayoutResolutionScale());
