@@ -386,28 +386,28 @@ public class DualSpriteShaderController
             if (length <= 0 || start < 0)
                 continue;
 
-            var px = start / width;
-            if (px < 0 || px >= height)
+            var row = start / width;
+            if (row < 0 || row >= height)
                 continue;
 
             var segMinX = start % width;
             if (segMinX < minX)
                 minX = segMinX;
-            if (px < minY)
-                minY = px;
+            if (row < minY)
+                minY = row;
 
             var segMaxX = segMinX + length - 1;
             if (segMaxX > maxX)
                 maxX = segMaxX;
-            if (px > maxY)
-                maxY = px;
+            if (row > maxY)
+                maxY = row;
 
             var segSumX = SumLinearRange(segMinX, length);
             sumX += segSumX;
-            sumY += px * (long)length;
+            sumY += row * (long)length;
             sumXX += SumSquaresRange(segMinX, length);
-            sumXY += px * segSumX;
-            sumYY += (double)px * px * length;
+            sumXY += row * segSumX;
+            sumYY += (double)row * row * length;
             pixelCount += length;
         }
 
@@ -505,7 +505,7 @@ public class DualSpriteShaderController
         var lakeGroups = BuildPreparedCountryTextLakeGroups(data, graph, token);
         var regionExports = new List<CountryTextComponentRegionCacheExportEntry>();
         var geometryExports = new List<CountryTextLayoutGeometryCacheEntry>();
-        var largeComponentPixels = new List<int>(CountryTextWorldOwnerMinRegionCount);
+        var largeComponentPixels = new List<int>(1024);
         // Ids start at 1, and land sectors with color key 0 are not counted toward the
         // whole-landmass share.
         var landColorCount = Enumerable.Range(1, Math.Min(data.sectorIdToColorKey.Length, data.sectorIdToType.Length) - 1)
@@ -536,7 +536,7 @@ public class DualSpriteShaderController
             }
 
             var idSet = new HashSet<int>(regionIds);
-            var lakeKeyBuilder = new HashSet<uint>();
+            var lakeKeys = new HashSet<uint>();
             var includedLakes = new List<CountryTextLakeGroup>();
             if (control.countryTextIgnoreEnclosedLakes)
             {
@@ -544,7 +544,7 @@ public class DualSpriteShaderController
                 {
                     // Only unblocked lakes whose every shore belongs to this source are folded in.
                     if (group.blocked || !group.shoreRegionIds.All(idSet.Contains)) continue;
-                    includedLakes.Add(group); lakeKeyBuilder.UnionWith(group.keys);
+                    includedLakes.Add(group); lakeKeys.UnionWith(group.keys);
                 }
             }
             // The delegate is null when no lake is included, which makes mask building skip
@@ -560,8 +560,8 @@ public class DualSpriteShaderController
             // Example: with 5000 land colors it needs 4500 regions.
             var wholeLandmass = source.LayoutFamily == CountryTextLayoutFamilyCountries && regionIds.Length >= CountryTextWorldOwnerMinRegionCount
                 && regionIds.Length >= landColorCount * CountryTextWorldOwnerRegionShareThreshold;
-            long totalFragmentSectors = 0;
-            var largestFragmentSectors = 0;
+            long totalFragmentPixels = 0;
+            var largestFragmentPixels = 0;
             // Fragment aggregates are built even for a whole-landmass source, so the fragment path
             // can be used if the combined aggregate turns out invalid.
             var fragmentMoments = new (CountryTextMomentAggregate aggregate, int[] ids)[partitions.Count];
@@ -569,8 +569,8 @@ public class DualSpriteShaderController
             for (var i = 0; i < partitions.Count; i++)
             {
                 fragmentMoments[i] = (BuildPreparedCountryTextMomentAggregate(data, partitions[i], moments, settings.HorizontalTiles, token), partitions[i]);
-                totalFragmentSectors += fragmentMoments[i].aggregate.pixelCount;
-                largestFragmentSectors = Math.Max(largestFragmentSectors, fragmentMoments[i].aggregate.pixelCount);
+                totalFragmentPixels += fragmentMoments[i].aggregate.pixelCount;
+                largestFragmentPixels = Math.Max(largestFragmentPixels, fragmentMoments[i].aggregate.pixelCount);
             }
 
             if (wholeLandmass)
@@ -597,11 +597,10 @@ public class DualSpriteShaderController
                 // A fragment gets exact geometry if it is the only one, ties for the largest, or
                 // holds at least 1% of the source's pixels; smaller ones get moment-only
                 // components. Example: 1500 of 200000 pixels is 0.75%, so it is approximated.
-                // totalFragmentSectors and largestFragmentSectors hold pixel counts.
                 var exactGeometry = partitions.Count <= 1
-                    || fragmentMoment.pixelCount >= largestFragmentSectors
-                    || totalFragmentSectors <= 0
-                        || (double)fragmentMoment.pixelCount / totalFragmentSectors >= CountryTextRegionCacheApproximateComponentMaxShare;
+                    || fragmentMoment.pixelCount >= largestFragmentPixels
+                    || totalFragmentPixels <= 0
+                        || (double)fragmentMoment.pixelCount / totalFragmentPixels >= CountryTextRegionCacheApproximateComponentMaxShare;
                 CountryTextComponent component;
                 if (!exactGeometry)
                 {
@@ -632,7 +631,7 @@ public class DualSpriteShaderController
                         }
                     }
 
-                    if (!builder.BuildComponentGeometry(largeComponentPixels, lakeKeyBuilder, data.regionWidth, fragmentMoment.minX, fragmentMoment.minY, fragmentMoment.maxX, fragmentMoment.maxY,
+                    if (!builder.BuildComponentGeometry(largeComponentPixels, lakeKeys, data.regionWidth, fragmentMoment.minX, fragmentMoment.minY, fragmentMoment.maxX, fragmentMoment.maxY,
                         fragmentMoment.sumX, fragmentMoment.sumY, fragmentMoment.sumXX, fragmentMoment.sumYY, fragmentMoment.sumXY, fragmentMoment.pixelCount, out component))
                         throw new InvalidDataException("Country text component geometry could not be prepared.");
                 }
@@ -659,7 +658,7 @@ public class DualSpriteShaderController
                     name = string.Empty,
                     colorKeyHash = ComputeColorKeyHash(colors),
                     colorKeyCount = colors.Count,
-                    lakeKeyHash = ComputeColorKeyHash(lakeKeyBuilder),
+                    lakeKeyHash = ComputeColorKeyHash(lakeKeys),
                     borderSafetyMargin = Math.Max(0, control.countryTextBorderSafetyMargin),
                     battleBorderSafetyMargin = Math.Max(0, control.countryTextBattleBorderSafetyMargin),
                     battleFrontHash = 0,
@@ -684,7 +683,7 @@ public class DualSpriteShaderController
                 name = string.Empty, displayName = string.Empty,
                 sourceHash = sourceHash, sourceCount = sourceRegionIdCount, usesTypedSectors = usesTypedSectors, sectorKeyHash = sectorKeyHash, sectorKeyCount = sectorKeyCount, regionIdHash = regionIdHash, regionIdCount = sourceRegionIdCount,
                 colorKeyHash = ComputeColorKeyHash(colors), colorKeyCount = colors.Count,
-                lakeKeyHash = ComputeColorKeyHash(lakeKeyBuilder), borderSafetyMargin = Math.Max(0, control.countryTextBorderSafetyMargin),
+                lakeKeyHash = ComputeColorKeyHash(lakeKeys), borderSafetyMargin = Math.Max(0, control.countryTextBorderSafetyMargin),
                 battleBorderSafetyMargin = Math.Max(0, control.countryTextBattleBorderSafetyMargin), minRectAxis = Math.Max(0f, control.countryTextMinRectAxis),
                 layoutSettingsHash = layoutSchema, components = sortedComponents, componentHashes = componentHashes
             });
@@ -1033,13 +1032,13 @@ public class DualSpriteShaderController
             var bestStart = aggregate.minX;
             var bestGap = width - span;
             var previousX = aggregate.maxX - width;
-            var minPixelsInRun = 0;
+            var coveringSpans = 0;
             for (var x = 0; x < width; x++)
             {
                 // The running prefix sum of the difference array is the number of spans that cover
                 // column x. Zero means the column is empty and can extend the current gap.
-                minPixelsInRun += histogram[x];
-                if (minPixelsInRun <= 0)
+                coveringSpans += histogram[x];
+                if (coveringSpans <= 0)
                     continue;
 
                 var gap = x - previousX - 1;
@@ -1216,22 +1215,22 @@ public class DualSpriteShaderController
 
             // This is set true when a fresh BitArray is allocated; a fresh array is already
             // all false, so the clearing below is skipped.
-            var reusedArrays = false;
+            var allocatedFreshMask = false;
             if (countryTextReusableComponentMask == null || countryTextReusableComponentMask.Length != maskLength)
             {
                 countryTextReusableComponentMask = new BitArray(maskLength);
-                reusedArrays = true;
+                allocatedFreshMask = true;
             }
 
             if (countryTextReusableComponentMaskPixels == null)
             {
-                countryTextReusableComponentMaskPixels = new List<int>(Mathf.Max(CountryTextWorldOwnerMinRegionCount, componentPixels.Count));
-                if (!reusedArrays)
+                countryTextReusableComponentMaskPixels = new List<int>(Mathf.Max(1024, componentPixels.Count));
+                if (!allocatedFreshMask)
                     countryTextReusableComponentMask.SetAll(false);
             }
             else
             {
-                if (!reusedArrays)
+                if (!allocatedFreshMask)
                 {
                     // Clearing only the listed pixels costs the previous pixel count instead
                     // of the box area. It is correct only because every set bit is listed,
@@ -1499,23 +1498,23 @@ public class DualSpriteShaderController
             if (coarseArea <= 0)
                 return false;
 
-            var reusedCoarseArrays = false;
+            var allocatedFreshCoarseMask = false;
             if (countryTextReusableCoarseMask == null || countryTextReusableCoarseMask.Length != coarseArea)
             {
                 countryTextReusableCoarseMask = new BitArray(coarseArea);
-                reusedCoarseArrays = true;
+                allocatedFreshCoarseMask = true;
             }
 
             var coarsePixelCapacity = Mathf.Min(allPixels.Count, coarseArea);
             if (countryTextReusableCoarseMaskPixels == null)
             {
                 countryTextReusableCoarseMaskPixels = new List<int>(Mathf.Max(256, coarsePixelCapacity));
-                if (!reusedCoarseArrays)
+                if (!allocatedFreshCoarseMask)
                     countryTextReusableCoarseMask.SetAll(false);
             }
             else
             {
-                if (!reusedCoarseArrays)
+                if (!allocatedFreshCoarseMask)
                 {
                     for (var i = 0; i < countryTextReusableCoarseMaskPixels.Count; i++)
                     {
@@ -1861,8 +1860,8 @@ public class DualSpriteShaderController
             if (maxHalfWidth <= 0f || maxHalfHeight <= 0f)
                 return false;
 
-            var widthScaleHigh = 1f;
-            var widthScaleLow = 0f;
+            var scaleHigh = 1f;
+            var scaleLow = 0f;
             var bestScale = 0f;
             var fitIterations = fitIterationsOverride > 0 ? fitIterationsOverride : CountryTextFitIterationsSetting;
             var gridBase = placementGridBaseOverride > 0 ? placementGridBaseOverride : CountryTextPlacementSampleGridSetting;
@@ -1871,9 +1870,9 @@ public class DualSpriteShaderController
             var iterations = Mathf.Max(1, fitIterations);
             for (var i = 0; i < iterations; i++)
             {
-                var widthScale = (widthScaleLow + widthScaleHigh) * 0.5f;
-                var halfWidth = maxHalfWidth * widthScale;
-                var halfHeight = maxHalfHeight * widthScale;
+                var scale = (scaleLow + scaleHigh) * 0.5f;
+                var halfWidth = maxHalfWidth * scale;
+                var halfHeight = maxHalfHeight * scale;
                 t = BeginCountryTextTiming();
                 var fits = IsPlacementRectInsideMask(
                     center,
@@ -1893,12 +1892,12 @@ public class DualSpriteShaderController
                 EndCountryTextTiming("IsPlacementRectInsideMask", t);
                 if (fits)
                 {
-                    bestScale = widthScale;
-                    widthScaleLow = widthScale;
+                    bestScale = scale;
+                    scaleLow = scale;
                 }
                 else
                 {
-                    widthScaleHigh = widthScale;
+                    scaleHigh = scale;
                 }
             }
 
@@ -2391,12 +2390,12 @@ public class DualSpriteShaderController
             var axisBoundsTimed = BeginCountryTextTiming();
             // Extents along the rotated axis and normal; the +1 used below counts the end pixel
             // itself.
-            for (var pass = 0; pass < componentPixels.Count; pass++)
+            for (var index = 0; index < componentPixels.Count; index++)
             {
-                if ((pass & 8191) == 0)
+                if ((index & 8191) == 0)
                     Token.ThrowIfCancellationRequested();
 
-                var local = componentPixels[pass];
+                var local = componentPixels[index];
                 var x = ResolveCountryTextComponentX(local % width, minX, width);
                 var y = local / width;
                 var axisReal = x * cos + y * sin;
@@ -2473,7 +2472,7 @@ public class DualSpriteShaderController
             bool hasPreferredRect;
             // The squared distance is compared with 0.01, so anchors less than 0.1 pixel apart
             // reuse the center result instead of fitting a second rect.
-            if ((preferredAnchor - center).sqrMagnitude > CountryTextRegionCacheApproximateComponentMaxShare)
+            if ((preferredAnchor - center).sqrMagnitude > 0.01f)
             {
                 var preferredRectTimed = BeginCountryTextTiming();
                 hasPreferredRect = built && TryComputePlacementRectWithMask(
@@ -2730,7 +2729,7 @@ public class DualSpriteShaderController
                 bestRelaxedMode = CountryTextPlacementRectModeRelaxedCenter;
             }
 
-            if ((deepAnchor - centerAnchor).sqrMagnitude > CountryTextRegionCacheApproximateComponentMaxShare
+            if ((deepAnchor - centerAnchor).sqrMagnitude > 0.01f
                 && TryComputeRelaxedPlacementRectWithMask(
                     mask,
                     boxWidth,
