@@ -12,11 +12,11 @@ public static class AwRiverRasterBuilder
             throw new ArgumentException("River raster dimensions are invalid.");
         var active = new SortedSet<int>();
         // Starts at 100 so that maximum - 100 in WidthFor is never negative.
-        byte maximum = 100;
+        byte maximum = RiverTextureEncoding.Thickest;
         for (int k = 0; k < values.Length; k++)
         {
             if ((k & 65535) == 0) token.ThrowIfCancellationRequested();
-            if (values[k] >= 100)
+            if (values[k] >= RiverTextureEncoding.Thickest)
             {
                 active.Add(k);
                 // This is the same limit Read enforces.
@@ -164,7 +164,7 @@ public static class AwRiverRasterBuilder
                 if (candidate < 0) continue;
                 // Only the orthogonal directions (even indices) count as touching a drain pixel of
                 // value 89.
-                if ((direction & 1) == 0 && values[candidate] == 89) hasDrain = true;
+                if ((direction & 1) == 0 && values[candidate] == RiverTextureEncoding.Water) hasDrain = true;
                 if (!active.Contains(candidate)) continue;
                 // A diagonal link is dropped when either orthogonal pixel beside it is active.
                 // This turns staircases into simple chains instead of triangles that would look
@@ -197,7 +197,7 @@ public static class AwRiverRasterBuilder
         foreach (int id in active)
         {
             token.ThrowIfCancellationRequested();
-            foreach (int direction in neighborsByKey[id]) Trace(id, direction);
+            foreach (int next in neighborsByKey[id]) Trace(id, next);
         }
         foreach (int key in active)
         {
@@ -207,7 +207,7 @@ public static class AwRiverRasterBuilder
             for (int direction = 0; direction < 8; direction += 2)
             {
                 int candidate = Neighbor(key, direction, width, height);
-                if (candidate >= 0 && values[candidate] == 89) { drain = candidate; break; }
+                if (candidate >= 0 && values[candidate] == RiverTextureEncoding.Water) { drain = candidate; break; }
             }
             if (drain >= 0)
             {

@@ -140,14 +140,14 @@ public sealed class AwTerrainGeography
         var catalog=BiomeTexturePalette.Current;
         var profileKinds=new List<byte>();var profileCounts=new List<uint>();
         int[] profileStarts=new int[sectors+1];var profiles=new AwBiomeProfile[sectors];
-        int[] owner=new int[biomeIds.Length];var counts0=new uint[catalog.Entries.Count];
+        int[] owner=new int[biomeIds.Length];var sectorKindCounts=new uint[catalog.Entries.Count];
         // Sector 0 is skipped and gets an empty profile.
         for(int id=1;id<sectors;id++)
         {
             token.ThrowIfCancellationRequested();
-            // counts0 is reused for each sector. owner takes the last sector listed for a cell,
+            // sectorKindCounts is reused for each sector. owner takes the last sector listed for a cell,
             // and biome bytes beyond the catalog are left out of the profile.
-            Array.Clear(counts0);int end=checked(offsets[id]+counts[id]);
+            Array.Clear(sectorKindCounts);int end=checked(offsets[id]+counts[id]);
             if(offsets[id]<0||end>starts.Length)
                 throw new InvalidDataException("Terrain sector span range is invalid.");
             for(int i=offsets[id];i<end;i++)
@@ -157,12 +157,12 @@ public sealed class AwTerrainGeography
                     throw new InvalidDataException("Terrain pixel range is invalid.");
                 for(int p=starts[i];p<pixelEnd;p++)
                 {
-                    owner[p]=id;if(biomeIds[p]<counts0.Length)counts0[biomeIds[p]]++;
+                    owner[p]=id;if(biomeIds[p]<sectorKindCounts.Length)sectorKindCounts[biomeIds[p]]++;
                 }
             }
             profileStarts[id]=profileKinds.Count;
-            for(int kind=0;kind<counts0.Length;kind++)if(counts0[kind]>0)
-            {profileKinds.Add((byte)kind);profileCounts.Add(counts0[kind]);}
+            for(int kind=0;kind<sectorKindCounts.Length;kind++)if(sectorKindCounts[kind]>0)
+            {profileKinds.Add((byte)kind);profileCounts.Add(sectorKindCounts[kind]);}
             profileStarts[id+1]=profileKinds.Count;
         }
         byte[] kinds=profileKinds.ToArray();uint[] kindCounts=profileCounts.ToArray();
@@ -418,7 +418,7 @@ public sealed class AwTerrainGeography
             offset+=read;
         }
         var owned=takeBiomeOwnership?biomeIds:(byte[])biomeIds.Clone();
-        var kinds=new List<byte>();var kindCounts=new List<uint>();int[] starts2=new int[sectorCount+1];
+        var kinds=new List<byte>();var kindCounts=new List<uint>();int[] profileStarts=new int[sectorCount+1];
         for(int id=0;id<sectorCount;id++)
         {
             int values=reader.ReadByte();int previous=-1;
@@ -430,13 +430,13 @@ public sealed class AwTerrainGeography
                     count>(uint)width*(uint)height)return null;
                 kinds.Add(kind);kindCounts.Add(count);previous=kind;
             }
-            starts2[id+1]=kinds.Count;
+            profileStarts[id+1]=kinds.Count;
         }
         byte[] profileKinds=kinds.ToArray();uint[] profileCounts=kindCounts.ToArray();
         var profiles=new AwBiomeProfile[sectorCount];
         for(int id=0;id<sectorCount;id++)
-            profiles[id]=new AwBiomeProfile(profileKinds,profileCounts,starts2[id],
-                starts2[id+1]-starts2[id],catalog);
+            profiles[id]=new AwBiomeProfile(profileKinds,profileCounts,profileStarts[id],
+                profileStarts[id+1]-profileStarts[id],catalog);
         var keys=new int[edgeCount];var classes=new byte[edgeCount];
         for(int i=0;i<edgeCount;i++)
         {

@@ -210,15 +210,15 @@ public static class WorldCaches
                 // scale 0.1 give hx = 20 * 0.1 * 0.5 = 1.
                 float hx = (height8[y * width + Math.Min(width - 1, x + 1)] - height8[y * width + Math.Max(0, x - 1)]) * scale * 0.5f;
                 float hy = (height8[Math.Min(height - 1, y + 1) * width + x] - height8[Math.Max(0, y - 1) * width + x]) * scale * 0.5f;
-                // This holds the length of (-hx, -hy, 1), not its inverse. Dividing by it
+                // The length of (-hx, -hy, 1). Dividing by it
                 // normalizes the vector.
-                float invLength = MathF.Sqrt(hx * hx + hy * hy + 1f);
+                float length = MathF.Sqrt(hx * hx + hy * hy + 1f);
                 int dst = (y * width + x) * 3;
                 // Each component maps -1..1 onto 0..255. A flat patch has hx = hy = 0 and encodes
                 // as (128, 128, 255), because MathF.Round rounds 127.5 to the even value 128.
-                normals[dst] = (byte)Math.Clamp((int)MathF.Round((0.5f - hx / invLength * 0.5f) * 255f), 0, 255);
-                normals[dst + 1] = (byte)Math.Clamp((int)MathF.Round((0.5f - hy / invLength * 0.5f) * 255f), 0, 255);
-                normals[dst + 2] = (byte)Math.Clamp((int)MathF.Round((0.5f + 0.5f / invLength) * 255f), 0, 255);
+                normals[dst] = (byte)Math.Clamp((int)MathF.Round((0.5f - hx / length * 0.5f) * 255f), 0, 255);
+                normals[dst + 1] = (byte)Math.Clamp((int)MathF.Round((0.5f - hy / length * 0.5f) * 255f), 0, 255);
+                normals[dst + 2] = (byte)Math.Clamp((int)MathF.Round((0.5f + 0.5f / length) * 255f), 0, 255);
             }
         }
         // A supplied normal_raw replaces the computed normals in every output that uses them. It
@@ -782,8 +782,8 @@ public static class WorldCaches
         for (int y=0; y<map.Height; y++)
         {
             token.ThrowIfCancellationRequested();
-            int previousPairX=-1;
-            int previousPairY=-1;
+            int previousPairLow=-1;
+            int previousPairHigh=-1;
             for (int x=0; x<map.Width; x++)
             {
                 int id=current[x];
@@ -849,15 +849,15 @@ public static class WorldCaches
                     {
                         int a=Math.Min(id, next[x]);
                         int b=Math.Max(id, next[x]);
-                        if (a != previousPairX || b != previousPairY)
+                        if (a != previousPairLow || b != previousPairHigh)
                         {
                             // Edge key: the smaller id goes in the high 32 bits and the larger in
                             // the low 32. Ids 3 and 7 give (3 << 32) | 7 = 12884901895 in either
                             // order. The pair check only skips repeats along one row; the set
                             // removes the rest.
                             edges.Add(((long)a << 32) | (uint)b);
-                            previousPairX=a;
-                            previousPairY=b;
+                            previousPairLow=a;
+                            previousPairHigh=b;
                         }
                     }
                 }
@@ -938,7 +938,7 @@ public static class WorldCaches
                 int reference=type == (byte)MapSettings.RegionType.Region ? medianRegionPerimeter
                     : Mathf.Max(1, Mathf.RoundToInt((type == (byte)MapSettings.RegionType.Sea ? medianSeaPerimeter : medianOceanPerimeter) / 1.3f));
                 travelMinutes[id]=ServerBase.CalculateSectorTravelMinutesForPerimeter(
-                    36,
+                    ServerBase.DefaultSectorTravelMinutesForMedianSector,
                     map.Width,
                     Mathf.Max(1, perimeters[id]),
                     reference);
@@ -1320,10 +1320,10 @@ public static class WorldCaches
                 int left=x > 0 ? x - 1 : (wrapX ? map.Width - 1 : -1);
                 int right=x + 1 < map.Width ? x + 1 : (wrapX ? 0 : -1);
                 bool boundary=false;
-                int runCount=0;
+                int neighborCount=0;
 
                 // Adds one record per side whose sector differs and marks the pixel as a boundary
-                // pixel. runCount ends between 0 and 4, which fits the byte count in the header.
+                // pixel. neighborCount ends between 0 and 4, which fits the byte count in the header.
                 void AddNeighbor(int neighborId, sbyte dx, sbyte dy)
                 {
                     if (neighborId == id)
@@ -1339,7 +1339,7 @@ public static class WorldCaches
                         dx=dx,
                         dy=dy
                     };
-                    runCount++;
+                    neighborCount++;
                 }
 
                 // A side on the map edge makes the pixel a boundary pixel but adds no neighbor
@@ -1382,13 +1382,13 @@ public static class WorldCaches
                 {
                     // Index of this pixel inside the sector's bounding box, row by row. A pixel at
                     // (130, 40) in a box that starts at (128, 38) and is 10 wide gets 2 * 10 + 2 =
-                    // 22. Only sectors that got an entry reach this point, so minX, minY and maxX
+                    // Only sectors that got an entry reach this point, so minX, minY and maxX
                     // are set for them.
                     int localIndex=checked((y - minY[id]) * (maxX[id] - minX[id] + 1) + x - minX[id]);
                     boundaryHeaders[boundaryNext[id]++]=new DualSpriteShaderController.BattleSectorRasterBoundaryHeader
                     {
                         localIndex=localIndex,
-                        count=(byte)runCount
+                        count=(byte)neighborCount
                     };
                 }
             }
@@ -1579,7 +1579,7 @@ public static class WorldCaches
         bw.Write(7);
         if (data == null || data.sectorIdToColorKey == null || data.sectorIdToType == null)
         {
-            LogEmptySaveWarning(name, "Sector static data is missing.");
+            ThrowInvalidCache(name, "Sector static data is missing.");
             bw.Write(0);
             return;
         }
@@ -1619,7 +1619,7 @@ public static class WorldCaches
             data.subRegionColorKeys == null ||
             data.paletteColorKeys == null)
         {
-            LogEmptySaveWarning(name, "Sector graph cache is missing or invalid.");
+            ThrowInvalidCache(name, "Sector graph cache is missing or invalid.");
             bw.Write(0);
             return;
         }
@@ -1644,15 +1644,15 @@ public static class WorldCaches
         bw.Write(1);
         if (data == null || data.maxId <= 0 || data.offsets == null || data.counts == null || data.ids == null || data.types == null)
         {
-            LogEmptySaveWarning(name, "Sector neighbor cache is missing or invalid.");
+            ThrowInvalidCache(name, "Sector neighbor cache is missing or invalid.");
             bw.Write(0);
             return;
         }
         if (data.total <= 0)
         {
-            // Goes through LogEmptySaveWarning, so a map with no adjacency between sectors of type
+            // Goes through ThrowInvalidCache, so a map with no adjacency between sectors of type
             // 0..2 stops the run.
-            LogEmptySaveWarning(name, "Sector neighbor cache has zero neighbor entries.");
+            ThrowInvalidCache(name, "Sector neighbor cache has zero neighbor entries.");
         }
 
         bw.Write(data.maxId);
@@ -1668,13 +1668,13 @@ public static class WorldCaches
         bw.Write(1);
         if (data == null || data.maxId <= 0 || data.offsets == null || data.counts == null || data.ids == null)
         {
-            LogEmptySaveWarning(name, "Sector boundary cache is missing or invalid.");
+            ThrowInvalidCache(name, "Sector boundary cache is missing or invalid.");
             bw.Write(0);
             return;
         }
         if (data.total <= 0)
         {
-            LogEmptySaveWarning(name, "Sector boundary cache has zero entries.");
+            ThrowInvalidCache(name, "Sector boundary cache has zero entries.");
         }
 
         bw.Write(data.maxId);
@@ -1790,7 +1790,7 @@ public static class WorldCaches
         // The style grid is 64 cells wide, with a height that keeps the map's aspect ratio,
         // rounded up and held to 1..64. A 2048 x 1024 map gives (1024 * 64 + 2047) / 2048 = 32
         // rows.
-        int styleHeight=Math.Max(1,Math.Min(64,(rendering.Height*64+rendering.Width-1)/rendering.Width));
+        int styleHeight=Math.Max(1,Math.Min(64,(rendering.Height*StyleWidth+rendering.Width-1)/rendering.Width));
         double[] sumR=new double[StyleWidth*styleHeight];
         double[] sumG=new double[StyleWidth*styleHeight];
         double[] sumB=new double[StyleWidth*styleHeight];
@@ -1825,13 +1825,13 @@ public static class WorldCaches
         int[] columnStarts=new int[columns.Count];int[] rowStarts=new int[rows.Count];
         for(int i=1;i<columnStarts.Length;i++)columnStarts[i]=columnStarts[i-1]+columns[i-1];
         for(int i=1;i<rowStarts.Length;i++)rowStarts[i]=rowStarts[i-1]+rows[i-1];
-        double[] linearRed=new double[256];
-        for(int i=0;i<linearRed.Length;i++)
+        double[] srgbToLinear=new double[256];
+        for(int i=0;i<srgbToLinear.Length;i++)
         {
             double value=i/255.0;
             // sRGB-to-linear table used for all three channels. Averaging happens in linear space
             // and is encoded back below.
-            linearRed[i]=value<=0.04045?value/12.92:Math.Pow((value+0.055)/1.055,2.4);
+            srgbToLinear[i]=value<=0.04045?value/12.92:Math.Pow((value+0.055)/1.055,2.4);
         }
 
         foreach(RuntimeModResizeTextureHeader chunk in geography.Headers)
@@ -1839,7 +1839,7 @@ public static class WorldCaches
             token.ThrowIfCancellationRequested();
             if(!rivergrid.TryGetValue(BuildCoordinateKey(chunk.ChunkX,chunk.ChunkY),out RuntimeModResizeTextureHeader riverChunk))continue;
             byte[] riverMask=rivers.ReadRaw(riverChunk,token);
-            byte[] coastlineRgb=geography.ReadRaw(chunk,token);
+            byte[] geographyRgb=geography.ReadRaw(chunk,token);
             for(int y=1;y<riverChunk.Height-1;y+=8)
             {
                 token.ThrowIfCancellationRequested();
@@ -1849,19 +1849,19 @@ public static class WorldCaches
                     // Samples every eighth pixel, starting at 1, so the four neighbors always
                     // exist inside the chunk. A sample is used only when it and all four neighbors
                     // hold 89 in the river mask.
-                    if(riverMask[sample]!=89||riverMask[sample-1]!=89||riverMask[sample+1]!=89||riverMask[sample-riverChunk.Width]!=89||riverMask[sample+riverChunk.Width]!=89)continue;
+                    if(riverMask[sample]!=RiverTextureEncoding.Water||riverMask[sample-1]!=RiverTextureEncoding.Water||riverMask[sample+1]!=RiverTextureEncoding.Water||riverMask[sample-riverChunk.Width]!=RiverTextureEncoding.Water||riverMask[sample+riverChunk.Width]!=RiverTextureEncoding.Water)continue;
                     // Maps the river sample's pixel center onto the geography chunk
                     // proportionally, so the two chunks may differ in size.
-                    int coastlineX=Math.Min(chunk.Width-1,(int)((x+0.5)*chunk.Width/riverChunk.Width));
-                    int coastlineY=Math.Min(chunk.Height-1,(int)((y+0.5)*chunk.Height/riverChunk.Height));
-                    int coastline=(coastlineY*chunk.Width+coastlineX)*3;
+                    int geographyX=Math.Min(chunk.Width-1,(int)((x+0.5)*chunk.Width/riverChunk.Width));
+                    int geographyY=Math.Min(chunk.Height-1,(int)((y+0.5)*chunk.Height/riverChunk.Height));
+                    int geographyPixel=(geographyY*chunk.Width+geographyX)*3;
                     int globalX=columnStarts[chunk.ChunkX]+x, globalY=rowStarts[chunk.ChunkY]+y;
                     int cell=Math.Min(StyleWidth-1,globalX*StyleWidth/rendering.Width);
                     int styleRow=Math.Min(styleHeight-1,globalY*styleHeight/rendering.Height);
                     int style=styleRow*StyleWidth+cell;
-                    counts[style]++;sumR[style]+=linearRed[coastlineRgb[coastline]];
-                    sumG[style]+=linearRed[coastlineRgb[coastline+1]];
-                    sumB[style]+=linearRed[coastlineRgb[coastline+2]];
+                    counts[style]++;sumR[style]+=srgbToLinear[geographyRgb[geographyPixel]];
+                    sumG[style]+=srgbToLinear[geographyRgb[geographyPixel+1]];
+                    sumB[style]+=srgbToLinear[geographyRgb[geographyPixel+2]];
                 }
             }
         }
@@ -1870,9 +1870,9 @@ public static class WorldCaches
         for(int i=0;i<counts.Length;i++)if(counts[i]>0)covered.Add(i);
         // With no qualifying samples, the water style stays empty, with width and height 0.
         if(covered.Count==0)return;
-        rendering.WaterStyleWidth=64;
+        rendering.WaterStyleWidth=StyleWidth;
         rendering.WaterStyleHeight=styleHeight;
-        rendering.WaterStyle=new byte[64*styleHeight*3];
+        rendering.WaterStyle=new byte[StyleWidth*styleHeight*3];
         for(int i=0;i<counts.Length;i++)
         {
             if((i&63)==0)token.ThrowIfCancellationRequested();
@@ -1885,8 +1885,8 @@ public static class WorldCaches
                 {
                     // Distance wraps across the 64 columns but not across rows. On a tie, the
                     // covered cell with the lower index wins.
-                    int xdist=Math.Abs(i%64-cell%64);xdist=Math.Min(xdist,64-xdist);
-                    int ydist=i/64-cell/64;int distance=xdist*xdist+ydist*ydist;
+                    int xdist=Math.Abs(i%StyleWidth-cell%StyleWidth);xdist=Math.Min(xdist,StyleWidth-xdist);
+                    int ydist=i/StyleWidth-cell/StyleWidth;int distance=xdist*xdist+ydist*ydist;
                     if(distance<nearest){nearest=distance;selected=cell;}
                 }
             }
@@ -1902,9 +1902,9 @@ public static class WorldCaches
     }
 
     /// <summary>
-    /// Throws rather than logs, so any missing or empty cache stops the whole run at that write.
+    /// Any missing or empty cache stops the whole run at that write.
     /// </summary>
-    private static void LogEmptySaveWarning(string name, string message)
+    private static void ThrowInvalidCache(string name, string message)
     {
         throw new InvalidDataException(name + ": " + message);
     }
@@ -1973,10 +1973,10 @@ public static class WorldCaches
         else if (spec.TryGetProperty("control", out JsonElement control) &&
             control.TryGetProperty("regionRecolorMode", out JsonElement mode))
             recolorLakeContacts = mode.GetInt32() == 2 || mode.GetInt32() == 16;
-        uint[] eroded = new uint[checked(width * height)];
+        uint[] ownerValues = new uint[checked(width * height)];
         // Only kind-3 sectors with can_recolor, which defaults to true, are recolored.
-        bool lakeMixContact(DistanceSector value) => value.Kind == 3 && value.CanRecolor;
-        bool touchesLakeContact = byColor.Values.Any(lakeMixContact) && recolorLakeContacts;
+        bool isRecolorableLake(DistanceSector value) => value.Kind == 3 && value.CanRecolor;
+        bool recolorLakes = byColor.Values.Any(isRecolorableLake) && recolorLakeContacts;
         void Shore(DistanceSector lake, int x, int y)
         {
             if (y < 0 || y >= height) return;
@@ -2016,10 +2016,10 @@ public static class WorldCaches
                 // bits, with bit 16 set for kinds 1 and 2, so owner 5 on a kind-1 sector gives
                 // 65541. Lake pixels are skipped here and stay 0 unless the lake pass below gives
                 // them an owner.
-                eroded[y * width + x] = value.Owner == 0 ? 0u : (uint)((value.Kind == 1 || value.Kind == 2 ? 1u << 16 : 0u) | value.Owner);
+                ownerValues[y * width + x] = value.Owner == 0 ? 0u : (value.Kind == 1 || value.Kind == 2 ? 1u << 16 : 0u) | value.Owner;
             }
         }
-        if (touchesLakeContact)
+        if (recolorLakes)
         {
             // Rows 0 and height - 1 are skipped, since lakes there are already non-interior.
             // Interior must be final before this scan, which is why the earlier full pass sets it.
@@ -2048,12 +2048,12 @@ public static class WorldCaches
                     DistanceSector value = At(x, y);
                     // Recolored lake pixels get the bare owner without bit 16. Lakes that ended
                     // with owner 0 write 0.
-                    if (value.Kind == 3) eroded[y * width + x] = value.Owner;
+                    if (value.Kind == 3) ownerValues[y * width + x] = value.Owner;
                 }
             }
         }
         // Radius defaults to 192.
-        int depth = spec.TryGetProperty("ownership_distance_radius", out JsonElement depthValue) ? depthValue.GetInt32() : 192;
+        int radius = spec.TryGetProperty("ownership_distance_radius", out JsonElement radiusValue) ? radiusValue.GetInt32() : AwOwnershipDistanceBuilder.DefaultRadius;
         AwOwnershipDistanceBuilder.Scratch scratch=new AwOwnershipDistanceBuilder.Scratch();
         using FileStream fileStream=File.Create(Path.Combine(output,"scene_ownershipDistanceTextures.bin"));
         using BinaryWriter bw=new BinaryWriter(fileStream);
@@ -2066,8 +2066,8 @@ public static class WorldCaches
             int left=0;
             for (int bx=0;bx<widths.Length;bx++)
             {
-                byte[] chunk=AwOwnershipDistanceBuilder.BuildChunk(eroded,width,height,left,top,widths[bx],heights[by],
-                    depth,wrapX,scratch,default);
+                byte[] chunk=AwOwnershipDistanceBuilder.BuildChunk(ownerValues,width,height,left,top,widths[bx],heights[by],
+                    radius,wrapX,scratch,default);
                 byte[] name=Encoding.UTF8.GetBytes("Chunk_"+bx+"_"+by);
                 bw.Write(name.Length);
                 bw.Write(name);
@@ -2075,7 +2075,7 @@ public static class WorldCaches
                 bw.Write(by);
                 bw.Write(AwOwnershipDistanceBuilder.OutputSize(widths[bx]));
                 bw.Write(AwOwnershipDistanceBuilder.OutputSize(heights[by]));
-                bw.Write(63);
+                bw.Write((int)TextureFormat.R8);
                 bw.Write(1);
                 bw.Write(chunk.Length);
                 bw.Write(chunk);
@@ -2108,7 +2108,7 @@ public static class WorldCaches
     private static void WritePortableTexture(string path, byte[] pixels, int width, int[] widths, int[] heights)
     {
         using FileStream stream=File.Create(path);using BinaryWriter bw=new BinaryWriter(stream);
-        bw.Write(-(widths.Length*heights.Length+1));int top=0;for(int by=0;by<heights.Length;by++){int left=0;for(int bx=0;bx<widths.Length;bx++){int w=widths[bx],h=heights[by],levels=0;byte[] level=new byte[w*h*3];for(int y=0;y<h;y++)Buffer.BlockCopy(pixels,((top+y)*width+left)*3,level,y*w*3,w*3);using MemoryStream encoded=new MemoryStream();for(;;){encoded.Write(level,0,level.Length);levels++;if(w==1&&h==1)break;int lw=Math.Max(1,w>>1),lh=Math.Max(1,h>>1);byte[] next=new byte[lw*lh*3];for(int y=0;y<lh;y++)for(int x=0;x<lw;x++)for(int c=0;c<3;c++){int sum=0,n=0;for(int dy=0;dy<2&&y*2+dy<h;dy++)for(int dx=0;dx<2&&x*2+dx<w;dx++){sum+=level[((y*2+dy)*w+x*2+dx)*3+c];n++;}next[(y*lw+x)*3+c]=(byte)((sum+n/2)/n);}level=next;w=lw;h=lh;}byte[] name=Encoding.UTF8.GetBytes("Chunk_"+bx+"_"+by);bw.Write(name.Length);bw.Write(name);bw.Write(bx);bw.Write(by);bw.Write(widths[bx]);bw.Write(heights[by]);bw.Write(3);bw.Write(levels);bw.Write((int)encoded.Length);encoded.Position=0;encoded.CopyTo(stream);left+=widths[bx];}top+=heights[by];}
+        bw.Write(-(widths.Length*heights.Length+1));int top=0;for(int by=0;by<heights.Length;by++){int left=0;for(int bx=0;bx<widths.Length;bx++){int w=widths[bx],h=heights[by],levels=0;byte[] level=new byte[w*h*3];for(int y=0;y<h;y++)Buffer.BlockCopy(pixels,((top+y)*width+left)*3,level,y*w*3,w*3);using MemoryStream encoded=new MemoryStream();for(;;){encoded.Write(level,0,level.Length);levels++;if(w==1&&h==1)break;int lw=Math.Max(1,w>>1),lh=Math.Max(1,h>>1);byte[] next=new byte[lw*lh*3];for(int y=0;y<lh;y++)for(int x=0;x<lw;x++)for(int c=0;c<3;c++){int sum=0,n=0;for(int dy=0;dy<2&&y*2+dy<h;dy++)for(int dx=0;dx<2&&x*2+dx<w;dx++){sum+=level[((y*2+dy)*w+x*2+dx)*3+c];n++;}next[(y*lw+x)*3+c]=(byte)((sum+n/2)/n);}level=next;w=lw;h=lh;}byte[] name=Encoding.UTF8.GetBytes("Chunk_"+bx+"_"+by);bw.Write(name.Length);bw.Write(name);bw.Write(bx);bw.Write(by);bw.Write(widths[bx]);bw.Write(heights[by]);bw.Write((int)TextureFormat.RGB24);bw.Write(levels);bw.Write((int)encoded.Length);encoded.Position=0;encoded.CopyTo(stream);left+=widths[bx];}top+=heights[by];}
     }
     private static void WritePortableTextureCaches(JsonElement spec, string output, int width, int height, int[] widths, int[] heights, byte[] normals)
     {
@@ -2132,7 +2132,7 @@ public static class WorldCaches
         // paths.
         RuntimeModResizeTextureReader.Register("rivers",rivers,1,widths,heights);
         RuntimeModResizeTextureReader.Register("geography",geography,3,widths,heights);
-        BuildRiverWaterStyle(new WorldCaches.RiverLayerSource{Path="rivers",Rendering=rendering},"geography",default);
+        BuildRiverWaterStyle(new RiverLayerSource{Path="rivers",Rendering=rendering},"geography",default);
     }
     private sealed class RiverLayerSource { public string Path; public AwRiverRenderData Rendering; }
 }
