@@ -101,7 +101,7 @@ public static class AwFormationCodec {
     }
   }
 
-  internal static void WriteRequirement(System.IO.BinaryWriter writer, AwFormationRequirement node) {
+  internal static void WriteRequirement(BinaryWriter writer, AwFormationRequirement node) {
     writer.Write(node.Id); writer.Write((byte)node.Kind); writer.Write((byte)node.Comparison);
     writer.Write((byte)node.SetMode); writer.Write((byte)node.ControlScope); writer.Write(node.CountryId); writer.Write(node.OtherCountryId);
     writer.Write(node.ReferenceId); writer.Write(node.Value); writer.Write(node.UpperValue); writer.Write(node.CompareCountryValue);
@@ -167,7 +167,7 @@ public static class AwFormationCodec {
           // The news Kind is cast without a range check. Validate later rejects undefined kinds
           // only on effects whose Kind is News.
           effect.News = new AwFormationNewsEffect { Kind = (AwNewsActionKind)reader.ReadByte(), TargetCountryId = reader.ReadUInt16(), TargetSectorId = reader.ReadInt32(), Value = reader.ReadInt64(), SecondaryValue = reader.ReadInt64(), Payload = Text(reader, 16 * 1024) };
-          for (int regionIndex = Count(reader, MaximumRegions), region = 0; region < regionIndex; region++) effect.News.RegionIds.Add(reader.ReadInt32());
+          for (int regionCount = Count(reader, MaximumRegions), region = 0; region < regionCount; region++) effect.News.RegionIds.Add(reader.ReadInt32());
           // Version 1 entries have no scaling fields, so AmountBasis and ScaleMultiplier keep
           // their defaults.
           if (version >= 2) { effect.News.AmountBasis = (AwScenarioAmountBasis)reader.ReadByte(); effect.News.ScaleMultiplier = reader.ReadDecimal(); }
@@ -220,11 +220,11 @@ public static class AwFormationCodec {
         }
       }
     }
-    // checking holds the IDs on the current path, and checked_ holds the IDs already proven free
+    // visiting holds the IDs on the current path, and visited holds the IDs already proven free
     // of cycles.
-    var checking = new HashSet<int>(); var checked_ = new HashSet<int>();
+    var visiting = new HashSet<int>(); var visited = new HashSet<int>();
     var map = catalogue.Definitions.ToDictionary(item => item.Id);
-    foreach (var id in ids) Visit(id, map, checking, checked_);
+    foreach (var id in ids) Visit(id, map, visiting, visited);
   }
 
   /// <summary>
@@ -312,8 +312,8 @@ public static class AwFormationCodec {
         // This range relies on the declared order of the requirement kinds. Any kind placed
         // between these two is treated as a news reference.
         if (node.Kind >= AwFormationRequirementKind.NewsCalendarState && node.Kind <= AwFormationRequirementKind.NewsChoice) {
-          if (node.ReferenceId > int.MaxValue || !newsMap.TryGetValue((int)node.ReferenceId, out var state)) throw new InvalidDataException("Unknown news ID in formation " + definition.Id);
-          if (node.Kind == AwFormationRequirementKind.NewsChoice && node.ChoiceIndex >= state.Choices.Count) throw new InvalidDataException("News choice index is outside the definition.");
+          if (node.ReferenceId > int.MaxValue || !newsMap.TryGetValue((int)node.ReferenceId, out var newsDefinition)) throw new InvalidDataException("Unknown news ID in formation " + definition.Id);
+          if (node.Kind == AwFormationRequirementKind.NewsChoice && node.ChoiceIndex >= newsDefinition.Choices.Count) throw new InvalidDataException("News choice index is outside the definition.");
         }
         if (node.Kind == AwFormationRequirementKind.HistoricalEventTriggered && (node.ReferenceId > int.MaxValue || !eventIds.Contains((int)node.ReferenceId))) throw new InvalidDataException("Unknown historical event ID in formation " + definition.Id);
       }

@@ -166,12 +166,12 @@ public static class AwStateTraitCodec {
         // Null state is reported as a size error before any member is touched.
         if (state == null || state.Definitions.Count > MaximumDefinitions || state.Icons.Count > MaximumDefinitions)
             throw new InvalidDataException("State trait catalog size is invalid.");
-        foreach (KeyValuePair<ulong, AwStateTraitDefinition> kind in state.Definitions) {
-            ValidateDefinition(kind.Value);
-            if (kind.Key != kind.Value.Id)
+        foreach (KeyValuePair<ulong, AwStateTraitDefinition> definition in state.Definitions) {
+            ValidateDefinition(definition.Value);
+            if (definition.Key != definition.Value.Id)
                 throw new InvalidDataException("State trait ID does not match its record.");
-            if (requireIcons && !state.Icons.ContainsKey(kind.Key))
-                throw new InvalidDataException("State trait icon is missing: " + kind.Value.EnglishName);
+            if (requireIcons && !state.Icons.ContainsKey(definition.Key))
+                throw new InvalidDataException("State trait icon is missing: " + definition.Value.EnglishName);
         }
 
         long iconBytes = 0;
@@ -247,9 +247,9 @@ public static class AwStateTraitCodec {
         for (int i = 0; i < ModifierCount; i++) {
             // Modifier indices 3 through 9 may go down to -8000; the others may go down to -10000.
             // All share the 40000 upper bound.
-            bool susceptibility = i >= 3 && i <= 9;
-            int minimum = susceptibility ? MinimumCombatBonus : -10000;
-            if (definition.Modifiers[i] < minimum || definition.Modifiers[i] > MaximumCombatBonus) {
+            bool isCost = i >= 3 && i <= 9;
+            int minimum = isCost ? -8000 : -10000;
+            if (definition.Modifiers[i] < minimum || definition.Modifiers[i] > 40000) {
                 throw new InvalidDataException("State trait modifier is outside its supported range.");
             }
         }
@@ -569,8 +569,8 @@ public static class AwStateTraitCodec {
             writer.Write(includeIcons);
             writer.Write(state.IsSession);
             writer.Write(state.Definitions.Count);
-            foreach (KeyValuePair<ulong, AwStateTraitDefinition> kind in state.Definitions) {
-                byte[] payload = WriteDefinition(kind.Value);
+            foreach (KeyValuePair<ulong, AwStateTraitDefinition> definition in state.Definitions) {
+                byte[] payload = WriteDefinition(definition.Value);
                 writer.Write(payload.Length);
                 writer.Write(payload);
             }
@@ -607,11 +607,11 @@ public static class AwStateTraitCodec {
             AwStateTraitState state = new AwStateTraitState();
             state.IncludesIcons = reader.ReadBoolean();
             state.IsSession = reader.ReadBoolean();
-            int kindCount = reader.ReadInt32();
-            if (kindCount < 0 || kindCount > MaximumDefinitions)
+            int definitionCount = reader.ReadInt32();
+            if (definitionCount < 0 || definitionCount > MaximumDefinitions)
                 throw new InvalidDataException("State trait catalog count is invalid.");
             ulong previous = 0;
-            for (int i = 0; i < kindCount; i++) {
+            for (int i = 0; i < definitionCount; i++) {
                 int length = reader.ReadInt32();
                 if (length < 64 || length > 10000 || length > reader.BaseStream.Length - reader.BaseStream.Position)
                     throw new InvalidDataException("State trait definition length is invalid.");
@@ -633,7 +633,7 @@ public static class AwStateTraitCodec {
                 8L + IconPixelBytes;
             // There can be no more icons than definitions, and none at all when the snapshot was
             // written without icons.
-            if (iconCount < 0 || iconCount > kindCount || (!state.IncludesIcons && iconCount != 0) ||
+            if (iconCount < 0 || iconCount > definitionCount || (!state.IncludesIcons && iconCount != 0) ||
                 iconCount * fixedIconEntryBytes > reader.BaseStream.Length - reader.BaseStream.Position)
                 throw new InvalidDataException("State trait icon count is invalid.");
             previous = 0;

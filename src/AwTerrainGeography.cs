@@ -266,7 +266,7 @@ public sealed class AwTerrainGeography
         if(a!=b)parent[Math.Max(a,b)]=Math.Min(a,b);
     }
 
-    static void BuildPassages(AwTerrainGeography geography,int id,int[] sectorPixels,byte[] types,
+    static void BuildPassages(AwTerrainGeography geography,int id,int[] owner,byte[] types,
         int[] offsets,int[] counts,int[] starts,int[] lengths,List<Passage> output,
         CancellationToken token)
     {
@@ -298,7 +298,7 @@ public sealed class AwTerrainGeography
                 }
                 else
                 {
-                    int neighbor=sectorPixels[other];
+                    int neighbor=owner[other];
                     // Only type-0 neighboring sectors become contacts. Cells outside any sector
                     // (owner 0) are ignored.
                     if(neighbor>0&&types[neighbor]==0)

@@ -61,12 +61,11 @@ public static class KitNewsReferences
             // DemandAlliance counts as an ordinary demand, so it cannot be combined with
             // independence.
             if (demand && action.Kind != AwNewsActionKind.DemandIndependence) ordinaryDemands++;
-            ServerBase.IsPoliticalNewsAction(action.Kind);
             // The scenario mapping fails when the target country is 0, so such an action only
             // counts here through RequiresScenario.
-            var primitive = ServerBase.TryMapNewsScenarioAction(action, out _, out _, out _) || AwNewsActionRules.RequiresScenario(action.Kind);
+            var scenarioAction = ServerBase.TryMapNewsScenarioAction(action, out _, out _, out _) || AwNewsActionRules.RequiresScenario(action.Kind);
             if (!AwNewsActionRules.Validate(action, definition.ScenarioActions, out var reason)) throw new InvalidDataException($"News {definition.Id}: {reason}");
-            if (primitive && !definition.ScenarioActions) throw new InvalidDataException($"News {definition.Id} uses a scenario action without scenario authority.");
+            if (scenarioAction && !definition.ScenarioActions) throw new InvalidDataException($"News {definition.Id} uses a scenario action without scenario authority.");
             // && binds tighter than ||, so each counter only grows for its own kind.
             if (action.Kind is AwNewsActionKind.DemandAlliance && ++alliances > 1 || action.Kind is AwNewsActionKind.DemandIndependence && ++independence > 1) throw new InvalidDataException($"News {definition.Id} repeats a unique political action.");
             // Embargoes are keyed by target country. Zone removals are keyed by the zone ID held

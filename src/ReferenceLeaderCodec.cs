@@ -87,9 +87,9 @@ public static class ReferenceLeaderCodec {
             .OrderBy(pair => pair.Key).ToArray();
         writer.Write(ordered.Length);
         foreach (var pair in ordered) {
-            string ignored;
-            if (!TryValidatePortrait(pair.Value, out ignored)) {
-                throw new InvalidDataException(ignored);
+            string error;
+            if (!TryValidatePortrait(pair.Value, out error)) {
+                throw new InvalidDataException(error);
             }
             writer.Write(pair.Key);
             writer.Write(pair.Value.Length);

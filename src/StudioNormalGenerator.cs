@@ -139,7 +139,7 @@ public static class StudioNormalGenerator
         if (shadeHeights.Length != 256) throw new InvalidDataException("shade_heights must contain exactly 256 values.");
         var original = new float[count];
         for (int index = 0; index < count; index++)
-            original[index] = shadeHeights[(int)originalBytes[index]];
+            original[index] = shadeHeights[originalBytes[index]];
         // Blurring works on a copy, so the unblurred heights stay available for the detail pass.
         var processed = (float[])original.Clone();
         // Each pass reads processed and writes a fresh buffer, so parallel rows never see
@@ -215,14 +215,14 @@ public static class StudioNormalGenerator
                 }
                 if (useGeography)
                 {
-                    Gradient(geography!, width, height, x, y, weights, diagonal, threshold, out float maskX, out float maskY);
-                    float maskRed = -maskX * strength, maskGreen = -maskY * strength, maskBlue = contribution;
-                    float geographyInverse = 1f / MathF.Sqrt(maskRed * maskRed + maskGreen * maskGreen + maskBlue * maskBlue);
+                    Gradient(geography!, width, height, x, y, weights, diagonal, threshold, out float geographyGradientX, out float geographyGradientY);
+                    float geographyRed = -geographyGradientX * strength, geographyGreen = -geographyGradientY * strength, geographyBlue = contribution;
+                    float geographyInverse = 1f / MathF.Sqrt(geographyRed * geographyRed + geographyGreen * geographyGreen + geographyBlue * geographyBlue);
                     // The unit geography normal is added at the blend weight, and the sum is
                     // normalised again.
-                    red += maskRed * geographyInverse * geographyBlend;
-                    green += maskGreen * geographyInverse * geographyBlend;
-                    blue += maskBlue * geographyInverse * geographyBlend;
+                    red += geographyRed * geographyInverse * geographyBlend;
+                    green += geographyGreen * geographyInverse * geographyBlend;
+                    blue += geographyBlue * geographyInverse * geographyBlend;
                     float blendedInverse = 1f / MathF.Sqrt(red * red + green * green + blue * blue);
                     red *= blendedInverse; green *= blendedInverse; blue *= blendedInverse;
                 }
