@@ -59,9 +59,7 @@ public static class AwCountryAssetCreditsCodec
             for (int record = 0; record < count; record++)
             {
                 ushort identifier = reader.ReadUInt16();
-                /// <summary>
-                /// Identifiers must be nonzero and unique, matching what Write accepts.
-                /// </summary>
+                // Identifiers must be nonzero and unique, matching what Write accepts.
                 if (identifier == 0 || result.ContainsKey(identifier))
                 {
                     throw new System.IO.InvalidDataException("Invalid artwork credit country ID.");

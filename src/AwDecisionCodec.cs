@@ -203,7 +203,7 @@ public static class AwDecisionCodec
             SecondaryValue = reader.ReadInt64(),
             Payload = Text(reader, 16384)
         };
-        int regions = Count(reader, 450000);
+        int regions = Count(reader, AwFormationCodec.MaximumRegions);
         for (int i = 0; i < regions; i++)
             effect.News.RegionIds.Add(reader.ReadInt32());
         // Version 1 data has no amount basis or multiplier, so the effect keeps whatever defaults
@@ -451,7 +451,7 @@ public static class AwDecisionCodec
                         throw new InvalidDataException("Decision effect target is missing.");
                     // Region IDs must be positive, distinct and, when a region set is given,
                     // known.
-                    if (news.RegionIds.Count > 450000
+                    if (news.RegionIds.Count > AwFormationCodec.MaximumRegions
                         || news.RegionIds.Any(id => id <= 0 || regions != null && !regions.Contains(id))
                         || news.RegionIds.Distinct().Count() != news.RegionIds.Count)
                         throw new InvalidDataException("Decision effect land IDs are invalid.");

@@ -250,7 +250,7 @@ public static class AwNationalSpiritCodec
             ulong previous = 0;
             // The smallest valid definition payload is 73 bytes (8 header, 8 ID, two 4-byte
             // lengths, one name byte, 44 modifier bytes, 4 duration), so 64 is a lower bound only.
-            for (int i = 0; i < definitions; i++) { int length = reader.ReadInt32(); if (length < MaximumPerCountry || length > 10000 || length > reader.BaseStream.Length - reader.BaseStream.Position) throw new InvalidDataException("National spirit definition length is invalid."); var definition = ReadDefinition(reader.ReadBytes(length)); if (definition.Id <= previous) throw new InvalidDataException("National spirit definitions are not canonical."); previous = definition.Id; state.Definitions.Add(definition.Id, definition); }
+            for (int i = 0; i < definitions; i++) { int length = reader.ReadInt32(); if (length < 64 || length > 10000 || length > reader.BaseStream.Length - reader.BaseStream.Position) throw new InvalidDataException("National spirit definition length is invalid."); var definition = ReadDefinition(reader.ReadBytes(length)); if (definition.Id <= previous) throw new InvalidDataException("National spirit definitions are not canonical."); previous = definition.Id; state.Definitions.Add(definition.Id, definition); }
             // Checks the remaining bytes before reading, so a forged count cannot allocate icons
             // that are not present.
             int icons = reader.ReadInt32(); if (icons < 0 || icons > definitions || (!state.IncludesIcons && icons != 0) || icons * (IconPixelBytes + 8L) > reader.BaseStream.Length - reader.BaseStream.Position) throw new InvalidDataException("National spirit icon count is invalid.");
@@ -296,7 +296,7 @@ public sealed class AwNationalSpiritState {
     }
 }
 public static class AwNationalSpiritDefaults {
-    public static AwNationalSpiritState Create() { var state = new AwNationalSpiritState(); return state; }
+    public static AwNationalSpiritState Create() => new AwNationalSpiritState();
     public static ulong CreateCustomId(AwNationalSpiritState state) {
         using var generator = RandomNumberGenerator.Create(); byte[] bytes = new byte[8];
         // Masking with long.MaxValue clears the top bit. Draws below 1024 or already in use are

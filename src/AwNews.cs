@@ -97,7 +97,7 @@ public static class AwNewsActionRules
             { error = "Choose the country whose flag will be copied."; }
         else if (action.Kind == AwNewsActionKind.ChangeLeader &&
                  ((action.SecondaryValue == 0 && string.IsNullOrWhiteSpace(action.Payload)) ||
-                  raw.Trim().Length > 96 || raw.Any(char.IsControl)))
+                  raw.Trim().Length > ReferenceLeaderCodec.MaximumNameLength || raw.Any(char.IsControl)))
             { error = "Enter a leader name or choose a source country."; }
         else if (action.Kind == AwNewsActionKind.PlaySound &&
                  (!Enum.TryParse(action.Payload, false, out SoundUsage usage) || !Enum.IsDefined(usage) ||
@@ -398,7 +398,7 @@ public static class AwNewsCodec
         // Newline, carriage return and tab are the only control characters allowed in Value. The
         // fallback is length-checked but not checked for control characters.
         if (text is null || string.IsNullOrWhiteSpace(text.Value) || text.Value.Length > maximumLength ||
-            (text.Value.Any(char.IsControl) && text.Value.Any(value => value is not ('\n' or '\r' or '\t') && char.IsControl(value))))
+            text.Value.Any(value => value is not ('\n' or '\r' or '\t') && char.IsControl(value)))
             { throw new InvalidDataException("News text is empty or too long."); }
         if (text.UseTranslationSlot && (string.IsNullOrWhiteSpace(text.EnglishFallback) || text.EnglishFallback.Length > maximumLength))
             { throw new InvalidDataException("A translation slot needs an English fallback."); }

@@ -319,9 +319,7 @@ public static class AwPoliticalWorldCodec
                 });
             }
         }
-        // This test is tied to the current Version. If Version is raised, version-11 blobs skip
-        // this block and leave its bytes unread, which the trailing-byte check then rejects.
-        if (version >= Version)
+        if (version >= 11)
         {
             int counterOffers = ReadCount(reader, 4096);
             for (int i = 0; i < counterOffers; i++)
@@ -363,7 +361,7 @@ public static class AwPoliticalWorldCodec
             {
                 // The war blob is capped at 64 MiB. ReadBytes returns a shorter array at end of
                 // stream instead of throwing, and the length comparison turns that into an error.
-                int length = ReadCount(reader, 64 * 1024 * 1024);
+                int length = ReadCount(reader, AwWarDiplomacyCodec.MaximumBytes);
                 byte[] warData = reader.ReadBytes(length);
                 if (warData.Length != length)
                     throw new EndOfStreamException();

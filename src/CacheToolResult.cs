@@ -1,10 +1,3 @@
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 /// <summary>
 /// With default System.Text.Json options, each property name becomes its JSON key, so renaming one
 /// changes the output.

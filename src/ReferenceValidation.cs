@@ -92,7 +92,7 @@ internal static class ReferenceValidation {
                     // Ideology 0 is accepted as an assignment without a catalogue entry.
                     if (ideology != 0 && !ideologyIds.Contains(ideology))
                         throw new InvalidDataException("countryId=" + id + ", ideologyId=" + ideology + " is missing from the ideology catalog.");
-                } else if (AwIdeologyCodec.TryIdeologyId(pair.Key, "ideology_definition_", out ulong definitionId)) {
+                } else if (AwIdeologyCodec.TryIdeologyId(pair.Key, "ideology_definition_", out _)) {
                     AwIdeologyCodec.ReadDefinition(pair.Value);
                 } else if (AwIdeologyCodec.TryIdeologyId(pair.Key, "ideology_icon_", out ulong iconId)) {
                     AwIdeologyCodec.ReadIcon(pair.Value, iconId);

@@ -409,7 +409,7 @@ public static class RiverTextureEncoding
     {
         // value starts as the blue byte, so the blue-only and grey forms both store it directly.
         value = color.b;
-        if (color.a == 255 && color.r == 64 && color.g == 64 && color.b == 64)
+        if (color.a == 255 && color.r == ImageWater && color.g == ImageWater && color.b == ImageWater)
         {
             value = Water;
             return true;

@@ -333,7 +333,7 @@ public static class AwIdeologyCodec
     /// 196,636 bytes: header 8, ID 8, width, height and length 12, pixels 196,608. The stored ID
     /// must equal the one taken from the entry name.
     /// </summary>
-    public static byte[] ReadIcon(byte[]? bytes, ulong expectedId) => Read(bytes, IconMagic, 196_636, reader =>
+    public static byte[] ReadIcon(byte[]? bytes, ulong expectedId) => Read(bytes, IconMagic, IconPixelBytes + 28, reader =>
     {
         if (reader.ReadUInt64() != expectedId || !IsValidId(expectedId) || reader.ReadInt32() != IconSize ||
             reader.ReadInt32() != IconSize || reader.ReadInt32() != IconPixelBytes)
